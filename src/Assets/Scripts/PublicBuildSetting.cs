@@ -1,0 +1,7 @@
+namespace RennoVex
+{
+    public static class PublicBuildSetting
+    {
+        public const bool PublicBuild = false;
+    }
+}

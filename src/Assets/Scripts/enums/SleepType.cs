@@ -1,0 +1,8 @@
+namespace RennoVex
+{
+    public enum SleepType : byte
+    {
+        Normal = 0,
+        Deep = 1
+    }
+}

@@ -1,0 +1,74 @@
+namespace RennoVex
+{
+    public static class SytavanCommandId
+    {
+        public const byte SetHeading = 0x01;
+        public const byte Stabilization = 0x02;
+        public const byte RotationRate = 0x03;
+        public const byte SetCreationDate = 0x04;
+        public const byte GetChassisId = 0x07;
+        public const byte SetChassisId = 0x08;
+        public const byte SelfLevel = 0x09;
+        public const byte SetDataStreaming = 0x11;
+        public const byte ConfigureCollisionDetection = 0x12;
+        public const byte ConfigureLocator = 0x13;
+        public const byte GetTemperature = 0x16;
+        public const byte RgbLedOutput = 0x20;
+        public const byte BackLedOutput = 0x21;
+        public const byte GetLedColor = 0x22;
+        public const byte Roll = 0x30;
+        public const byte Boost = 0x31;
+        public const byte RawMotor = 0x33;
+        public const byte SetMotionTimeout = 0x34;
+        public const byte SetPersistentOptionFlags = 0x35;
+        public const byte GetPersistentOptionFlags = 0x36;
+        public const byte SetTemporaryOptionFlags = 0x37;
+        public const byte GetTemporaryOptionFlags = 0x38;
+        public const byte SetPid = 0x39;
+        public const byte GetSku = 0x3a;
+        public const byte SetAutonomousAnimationConfiguration = 0x3c;
+        public const byte SetAutonomousAnimationTimeout = 0x3d;
+        public const byte SetAutonomyOptionFlags = 0x3e;
+        public const byte GetAutonomyOptionFlags = 0x3f;
+        public const byte GetConfigurationBlock = 0x40;
+        public const byte SetSsbModifiers = 0x41;
+        public const byte SetDeviceMode = 0x42;
+        public const byte SetConfigurationBlock = 0x43;
+        public const byte GetDeviceMode = 0x44;
+        public const byte SetFactoryDeviceMode = 0x45;
+        public const byte GetSsb = 0x46;
+        public const byte SetSsb = 0x47;
+        public const byte RefillBank = 0x48;
+        public const byte BuyConsumable = 0x49;
+        public const byte UseConsumable = 0x4a;
+        public const byte AddCores = 0x4b;
+        public const byte AddXp = 0x4c;
+        public const byte LevelUpAttribute = 0x4d;
+        public const byte GetSeed = 0x4e;
+        public const byte RunMacro = 0x50;
+        public const byte SaveTemporaryMacro = 0x51;
+        public const byte SaveMacro = 0x52;
+        public const byte InitMacroExecutive = 0x54;
+        public const byte AbortMacro = 0x55;
+        public const byte GetMacroStatus = 0x56;
+        public const byte SaveTemporaryMacroChunk = 0x58;
+        public const byte OrbBasicEraseStorage = 0x60;
+        public const byte OrbBasicAppendFragment = 0x61;
+        public const byte OrbBasicExecuteProgram = 0x62;
+        public const byte OrbBasicAbortProgram = 0x63;
+        public const byte OrbBasicCommitRamProgramToFlash = 0x65;
+        public const byte FreeRefillBank = 0x70;
+        public const byte RemoveCores = 0x71;
+        public const byte SetSsbUnlockFlagsBlock = 0x72;
+        public const byte ResetSoulBlock = 0x73;
+        public const byte ControlSystemPreset = 0x74;
+        public const byte ReadOdometer = 0x75;
+        public const byte AppendOvalComplete = 0x80;
+        public const byte ResetOvm = 0x81;
+        public const byte GetOvmVersion = 0x82;
+        public const byte AppendOvalFragment = 0x83;
+        public const byte GetOvalStashHash = 0x84;
+        public const byte WritePersistentPage = 0x90;
+        public const byte GetPersistentPageCrc = 0x91;
+    }
+}
