@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using RennoVex.Internal.Bridge;
 using RennoVex.Internal.FirmwareUpdate;
-using RennoVex.Internal.Utils;
 using RennoVex.ByteKeyValueShare.Internal;
 
 namespace RennoVex.Internal
@@ -130,7 +129,7 @@ namespace RennoVex.Internal
         public void ReceiveBridgeUpdate(IBridgeUpdate update)
         {
             // Handle the application background update specially, since we want it processed immediately and not via the queue
-            var appBackgroundedUpdate = update as BridgeUpdate.ApplicationBackgroundStateChangedUpdate;
+            var appBackgroundedUpdate = update as Bridge.BridgeUpdate.ApplicationBackgroundStateChangedUpdate;
             if (appBackgroundedUpdate != null)
             {
                 HandleBackground(appBackgroundedUpdate.Pause);

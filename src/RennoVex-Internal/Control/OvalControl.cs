@@ -6,7 +6,6 @@ using System.Threading;
 using RennoVex.AsyncMessages;
 using RennoVex.Commands;
 using RennoVex.Internal.Oval;
-using RennoVex.Internal.Platform;
 using RennoVex.Language;
 using RennoVex.Responses;
 using RennoVex.Utils;

@@ -1,4 +1,3 @@
-using RennoVex.Internal.Utils;
 
 namespace RennoVex.Internal.Bridge.BridgeUpdate
 {

@@ -31,8 +31,8 @@ namespace RennoVex.Internal.Control
 			_robot = robot;
 
 			ResponseFactory.RegisterResponseType(
-				new DeviceCommandId(DeviceId.SensorControl, CommandId.GetTemperature).DeviceId,
-				new DeviceCommandId(DeviceId.SensorControl, CommandId.GetTemperature).CommandId, typeof (GetTemperatureResponse));
+				new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetTemperature).DeviceId,
+				new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetTemperature).CommandId, typeof (GetTemperatureResponse));
 			AsyncMessageFactory.RegisterAsyncMessageType(AsyncMessage.AsyncId.SensorDataStreaming, typeof (SensorUpdateMessage));
 			AsyncMessageFactory.RegisterAsyncMessageType(AsyncMessage.AsyncId.GyroAxisLimitExceeded, typeof (GyroLimitExceededMessage));
 
@@ -130,7 +130,7 @@ namespace RennoVex.Internal.Control
 			var divBytes = BitUtils.UnsignedValueToByteArray((ushort) div, 2);
 			var psBytes  = BitUtils.UnsignedValueToByteArray(1, 2);
 			var maskBytes = BitUtils.UnsignedValueToByteArray(CurrentMask, 8);
-			return new ByteCommand(DeviceId.SensorControl, CommandId.StreamSensorData, new[]
+			return new ByteCommand(DeviceId.Sytavan, SytavanCommandId.SetDataStreaming, new[]
 				{
 					// Sample Divisor
 					divBytes[0], divBytes[1],

@@ -28,12 +28,12 @@ namespace RennoVex.Internal.Control
         private readonly DeviceCommandId _eraseStorageCommandId = new DeviceCommandId(2, 0x60);
         private readonly DeviceCommandId AbortProgramCommandId = new DeviceCommandId(2, 0x63);
         private readonly DeviceCommandId AppendFragmentCommandId = new DeviceCommandId(2, 0x61);
-        private readonly DeviceCommandId CommitRamProgramToFlashCommandId = new DeviceCommandId(2, 0x63);
+        private readonly DeviceCommandId CommitRamProgramToFlashCommandId = new DeviceCommandId(2, 0x65);
         private readonly DeviceCommandId ExecuteProgramCommandId = new DeviceCommandId(2, 0x62);
 
         private readonly Stack<OrbBasicProgramNextStep> _nextSteps;
         private readonly IRobot _robot;
-        private readonly DeviceCommandId SubmitInputCommandId = new DeviceCommandId(2, 0x63);
+        private readonly DeviceCommandId SubmitInputCommandId = new DeviceCommandId(2, 0x64);
         private int _currentChunk = 0;
         private OrbBasicProgram _nextProgram;
         private OrbBasicProgramState _programState;

@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+
+namespace RennoVex.Utils
+{
+    internal class SynchronizedQueue<T>
+    {
+        private readonly Queue<T> _queue = new Queue<T>();
+
+        public int Count
+        {
+            get
+            {
+                lock (_queue)
+                {
+                    return _queue.Count;
+                }
+            }
+        }
+
+        public void Enqueue(T item)
+        {
+            lock (_queue)
+            {
+                _queue.Enqueue(item);
+            }
+        }
+
+        public T Dequeue()
+        {
+            lock (_queue)
+            {
+                return _queue.Dequeue();
+            }
+        }
+    }
+}
