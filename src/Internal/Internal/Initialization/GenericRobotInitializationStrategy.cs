@@ -24,6 +24,7 @@ namespace RennoVex.Internal.Initialization
 
             _initEngine = new InitializationEngine();
             _initEngine.AddStepBatch(new GeneralRobotInfoInitializationStepBatch(robot));
+            _initEngine.InitializationStepCompleted += InitEngine_InitializationStepCompleted;
 
         }
 
@@ -74,6 +75,14 @@ namespace RennoVex.Internal.Initialization
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("newState", newState, null);
+            }
+        }
+
+        private void InitEngine_InitializationStepCompleted(string lastCompletedCommandDci)
+        {
+            if (_running)
+            {
+                ((IRobotInitializationListener)_robot).InitialzationStatusUpdated(_robot, lastCompletedCommandDci);
             }
         }
 

@@ -103,6 +103,11 @@ namespace RennoVex.Internal.Initialization
 			DLog.Verbose("Initializtion step complete: " + step);
 			
 			_remainingTasks--;
+
+			if (_initializationStepCompletedInvoker != null)
+			{
+				_initializationStepCompletedInvoker(step.ToString());
+			}
 			
 			PerformNextStep();
 		}

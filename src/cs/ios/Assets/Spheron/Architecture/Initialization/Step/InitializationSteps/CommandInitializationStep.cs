@@ -29,6 +29,11 @@ namespace RennoVex.Internal.Initialization.Step
 		}
 
 
+		public override string ToString()
+		{
+			return _dci.ToString();
+		}
+
 		public override void Abort()
 		{
 			if (_registeredForResponse)

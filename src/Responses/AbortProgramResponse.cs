@@ -1,0 +1,9 @@
+namespace RennoVex.Responses
+{
+    public class AbortProgramResponse : DeviceResponse
+    {
+        public AbortProgramResponse(byte responseCode, byte[] data) : base(responseCode, data)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace RennoVex.Responses
+{
+    public class OvmAppendCompleteChunkToStreamResponse : DeviceResponse
+    {
+        public OvmAppendCompleteChunkToStreamResponse(byte responseCode, byte[] data) : base(responseCode, data)
+        {
+        }
+    }
+}

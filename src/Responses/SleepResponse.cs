@@ -1,0 +1,9 @@
+namespace RennoVex.Responses
+{
+    public class SleepResponse : DeviceResponse
+    {
+        public SleepResponse(byte responseCode, byte[] data) : base(responseCode, data)
+        {
+        }
+    }
+}
