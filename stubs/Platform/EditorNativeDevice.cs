@@ -66,6 +66,7 @@ namespace RennoVex.Platform
 
         public void SetRemoteSignalStrengthUpdateInterval(byte updateInterval)
         {
+            _robot.RemoteSignalStrengthUpdateInterval = updateInterval;
         }
 
         public void WriteToNativeDevice(BridgeCommandFlags bridgeCommandFlags, byte deviceId, byte commandId, byte[] data)

@@ -14,12 +14,18 @@ namespace RennoVex.Platform
         private RadioDescriptorIdentifier _radioDescriptor;
         private string _robotNameToConnect;
 
+        /// <summary>
+        /// Whether the radio scans: from a StartDiscovery that the base allows until StopDiscovery.
+        /// </summary>
+        public bool IsDiscovering { get; private set; }
+
         public override bool StartDiscovery(DiscoveryProtocol protocol)
         {
             if (!base.StartDiscovery(protocol))
             {
                 return false;
             }
+            IsDiscovering = true;
 
             foreach (SimulatedRobot simulatedRobot in SimulatedRobot.All)
             {
@@ -51,6 +57,7 @@ namespace RennoVex.Platform
         public override void StopDiscovery(DiscoveryProtocol protocol)
         {
             DLog.Verbose("EditorRobotProvider.StopDiscovery({0})", protocol);
+            IsDiscovering = false;
         }
 
         public override void SetMaxConnectedRobots(DiscoveryProtocol protocol, int max)

@@ -1,10 +1,12 @@
 // Stand-in for the platform's firmware update bridge: the firmware-update server and the flasher.
 // It knows one latest firmware version, answers a check by the robot's firmware revision (from its
-// versioning reply) and "flashes" by reporting progress, then Success. The answers go back the way the
-// native bridge sends them: BridgeUpdateFactory + BridgeBase.Instance.Dispatch.
+// versioning reply) and "flashes" a connected robot by reporting progress, writing the latest version into
+// the simulated robot, then Success. The answers go back the way the native bridge sends them:
+// BridgeUpdateFactory + BridgeBase.Instance.Dispatch.
 using RennoVex.Internal.Bridge;
 using RennoVex.Internal.FirmwareUpdate;
 using RennoVex.Internal.Version;
+using RennoVex.Utils;
 
 namespace RennoVex.Platform
 {
@@ -12,6 +14,8 @@ namespace RennoVex.Platform
     {
         public const float LatestVersion = 3.50f;
 
+        private const byte LatestMainAppVersion = 3;
+        private const byte LatestMainAppRevision = 50;
         private const int ProgressSteps = 4;
 
         public string GetUpdateVersion(string robotId)
@@ -19,12 +23,19 @@ namespace RennoVex.Platform
             return LatestVersion.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
         }
 
+        /// <summary>
+        /// NeedsUpdate or UpToDate by the versioning the robot gave since it last connected; without it, Unknown.
+        /// </summary>
         public void CheckForUpdate(string robotId, bool useRemote)
         {
             IRobot robot = FindRobot(robotId);
-            if (robot == null || robot.ConfigurationControl.Version == null)
+            if (robot == null)
             {
-                DispatchError(robotId);
+                return;
+            }
+            if (robot.ConfigurationControl.Version == null)
+            {
+                DispatchError(robotId, FirmwareError.Unknown);
                 return;
             }
 
@@ -34,11 +45,20 @@ namespace RennoVex.Platform
             BridgeBase.Instance.Dispatch(BridgeUpdateFactory.CreateFirmwareNotificationUpdate(robotId, (byte)notification));
         }
 
+        /// <summary>
+        /// A robot that is not connected does not answer the flasher: ResponseTimeoutCountExceeded.
+        /// </summary>
         public void FlashLatestImage(string robotId, bool useRemote)
         {
-            if (FindRobot(robotId) == null)
+            IRobot robot = FindRobot(robotId);
+            if (robot == null)
             {
-                DispatchError(robotId);
+                return;
+            }
+            SimulatedRobot simulatedRobot = SimulatedRobot.Get(robotId);
+            if (!robot.IsConnected || simulatedRobot == null)
+            {
+                DispatchError(robotId, FirmwareError.ResponseTimeoutCountExceeded);
                 return;
             }
 
@@ -46,6 +66,8 @@ namespace RennoVex.Platform
             {
                 BridgeBase.Instance.Dispatch(BridgeUpdateFactory.CreateFirmwareProgressUpdate(robotId, i / (float)ProgressSteps));
             }
+            simulatedRobot.MainAppVersion = LatestMainAppVersion;
+            simulatedRobot.MainAppRevision = LatestMainAppRevision;
             BridgeBase.Instance.Dispatch(BridgeUpdateFactory.CreateFirmwareNotificationUpdate(robotId, (byte)FirmwareNotification.Success));
         }
 
@@ -61,6 +83,10 @@ namespace RennoVex.Platform
         {
         }
 
+        /// <summary>
+        /// The SDK's robot of this identifier. The native bridge only ever hears of robots the SDK knows, and the
+        /// SDK's firmware updates look the robot up by its identifier, so an unknown one is only logged.
+        /// </summary>
         private static IRobot FindRobot(string robotId)
         {
             foreach (IRobot robot in RobotProvider.Instance.Robots)
@@ -70,12 +96,13 @@ namespace RennoVex.Platform
                     return robot;
                 }
             }
+            DLog.Error("FirmwareUpdateBridge: no robot {0}", robotId);
             return null;
         }
 
-        private static void DispatchError(string robotId)
+        private static void DispatchError(string robotId, FirmwareError error)
         {
-            BridgeBase.Instance.Dispatch(BridgeUpdateFactory.CreateFirmwareErrorUpdate(robotId, (byte)FirmwareError.Unknown));
+            BridgeBase.Instance.Dispatch(BridgeUpdateFactory.CreateFirmwareErrorUpdate(robotId, (byte)error));
         }
     }
 }

@@ -78,6 +78,7 @@ namespace RennoVex.Platform
         public byte[] Color { get; set; }
         public byte BackLed { get; set; }
         public byte MacroId { get; set; }
+        public byte RemoteSignalStrengthUpdateInterval { get; set; }
         public uint[] PageCrcs { get; private set; }
         public uint[] StashHashes { get; set; }
         internal SimulatedSoulFirmware SoulFirmware { get; private set; }

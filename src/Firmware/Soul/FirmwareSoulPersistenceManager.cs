@@ -350,6 +350,9 @@ namespace RennoVex.Internal.SytavanSoul.Persistence
 			ByteCommand command = new ByteCommand(UpgradeAttributeDci, bytes);
 			_robot.SendCommand(command, delegate(IRobot robot, DeviceResponse response)
 			{
+				if (!response.IsOk)
+					return;
+
 				UpgradeAttributeResponse upgradeAttributeResponse = (UpgradeAttributeResponse)response;
 				NotifySoulAttributeUpdated(upgradeAttributeResponse.AttributeId, upgradeAttributeResponse.AttributeLevel, upgradeAttributeResponse.AttributePoints);
 			});

@@ -30,14 +30,15 @@ namespace RennoVex.Internal.Control
         {
             _heading = NormalizeHeading(heading);
             var headingBytes = BitUtils.UnsignedValueToByteArray((ushort)_heading, 2);
+            // like the LED commands, drive commands ask for no response
             _robot.SendCommand(new ByteCommand(RollDci,
-                new byte[] { (byte)(speed * 255f), headingBytes[0], headingBytes[1], mode }));
+                new byte[] { (byte)(speed * 255f), headingBytes[0], headingBytes[1], mode }) { RequestsResponse = false });
         }
 
         public void SetHeading(int heading)
         {
             var headingBytes = BitUtils.UnsignedValueToByteArray((ushort)NormalizeHeading(heading), 2);
-            _robot.SendCommand(new ByteCommand(SetHeadingDci, headingBytes));
+            _robot.SendCommand(new ByteCommand(SetHeadingDci, headingBytes) { RequestsResponse = false });
         }
 
         public void Stop()

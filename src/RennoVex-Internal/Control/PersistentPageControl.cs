@@ -134,7 +134,13 @@ namespace RennoVex.Internal.Control
                 return;
             }
 
+            foreach (PersistentPage page in pages)
+            {
+                ValidateBlockId(page.PageIndex);
+            }
+
             _syncing = true;
+            _updatedIds.Clear();
 
             _currentPages.AddRange(pages);
 

@@ -293,7 +293,7 @@ namespace RennoVex
 
         private bool ShouldReset()
         {
-            return State == RobotState.Online;
+            return State == RobotState.Online || State == RobotState.Disconnecting;
         }
 
         private void HandleReceivedResponse( IRobot robot, DeviceResponse response )

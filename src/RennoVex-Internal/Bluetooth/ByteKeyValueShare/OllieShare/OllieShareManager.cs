@@ -141,7 +141,7 @@ namespace RennoVex.ByteKeyValueShare.OllieShare
                     _messageHandler.NativeSendMessage((byte)key, value, LeDeviceRole.Central);
                     break;
                 case LeDeviceRole.Unknown:
-                    _takeControlOfOllieFailedInvoker(string.Format("Attempted to send message [{0}:{1}] with no BKVS connection", key.ToString("X2"), BitConverter.ToString(value)));
+                    _takeControlOfOllieFailedInvoker(string.Format("Attempted to send message [{0}:{1}] with no BKVS connection", ((byte)key).ToString("X2"), BitConverter.ToString(value)));
                     break;
             }
 

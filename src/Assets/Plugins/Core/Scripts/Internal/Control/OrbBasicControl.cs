@@ -235,6 +235,7 @@ namespace RennoVex.Internal.Control
         /// </summary>
         public void SendProgramInput(int input)
         {
+            _robot.SendCommand(new ByteCommand(SubmitInputCommandId, BitUtils.SignedValueToByteArray(input, 4)));
         }
 
         private void HandleReceivedResponse(IRobot robot, DeviceResponse response)

@@ -1,0 +1,434 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using RennoVex.AsyncMessages;
+using RennoVex.Internal;
+using RennoVex.Internal.Bridge;
+using RennoVex.Internal.Control;
+using RennoVex.Internal.Persistence;
+using RennoVex.Language;
+using RennoVex.Platform;
+using Xunit;
+
+namespace RennoVex.Tests
+{
+    /// <summary>
+    /// OVAL programs on an Ollie and a BB-8, and persistent pages on a BB-8 (issue 7).
+    /// </summary>
+    public class OvalAndPagesTests : RobotTestBase
+    {
+        private const string LoadStash1 = "loadCodeLibrary(1);\nsendAsync(1.0, 1.0, 65.0, 107.0, 107.0, 116.0, 97.0);\n...";
+        private const string SaveStash1 = "saveCodeLibrary(1);\nsendAsync(1.0, 0.0, 65.0, 107.0, 107.0, 116.0, 97.0);\n...";
+
+        private static readonly string LongProgram = new string('a', 200);
+
+        [Theory]
+        [InlineData("Ollie", 10)]
+        [InlineData("BB-8", 30)]
+        public void InitializationMakesCompilerAndResetsOvmBeforeOnline(string name, int model)
+        {
+            int compilers = OvalCompilerBridge.CompilersMade(model);
+            var log = SimulatedRobot.Get(name).Commands;
+            int start = log.Count;
+            int onlineAt = -1;
+            RobotChangedStateDelegate online = delegate(IRobot r, RobotState previous, RobotState state)
+            {
+                if (r.Identifier == name && state == RobotState.Online)
+                {
+                    onlineAt = log.Count;
+                }
+            };
+            Provider.RobotChangedState += online;
+            ConnectOnline(name);
+            Provider.RobotChangedState -= online;
+
+            Assert.True(OvalCompilerBridge.CompilersMade(model) > compilers);
+            int reset = log.FindIndex(start, c => c.DeviceId == 0x02 && c.CommandId == 0x81);
+            Assert.InRange(reset, start, onlineAt - 1);
+            Assert.Equal(new byte[] { 1 }, log[reset].Data);
+        }
+
+        [Theory]
+        [InlineData("Ollie")]
+        [InlineData("BB-8")]
+        public void SendOvalSendsEveryPacketInOrderThenQueueEmptied(string name)
+        {
+            IOvalControl oval = Oval(name);
+            var log = SimulatedRobot.Get(name).Commands;
+            int start = log.Count;
+            int emptiedAt = -1;
+            oval.OvalQueueEmptied += r => { if (emptiedAt < 0) emptiedAt = log.Count; };
+
+            oval.SendOval(new[] { LongProgram, "b" });
+            Assert.Single(Packets(log, start));
+            Frames(2);
+
+            Assert.Equal(new[] { "83:" + new string('a', 128), "80:" + new string('a', 72), "80:b" }, Packets(log, start));
+            Assert.Equal(log.Count, emptiedAt);
+        }
+
+        [Theory]
+        [InlineData(false, "ResponseUpdate", "NotificationUpdate")]
+        [InlineData(true, "NotificationUpdate", "ResponseUpdate")]
+        public void NextPacketWaitsForRadioAckOrApiResponse(bool useApiResponses, string ignored, string awaited)
+        {
+            IOvalControl oval = Oval("Ollie");
+            var log = SimulatedRobot.Get("Ollie").Commands;
+            oval.UseApiResponses = useApiResponses;
+            try
+            {
+                int start = log.Count;
+                List<IBridgeUpdate> held = Hold(delegate { oval.SendOval(LongProgram); });
+                Assert.Equal(new[] { "83:" + new string('a', 128) }, Packets(log, start));
+
+                Release(held, ignored);
+                Assert.Single(Packets(log, start));
+
+                Release(held, awaited);
+                Assert.Equal(new[] { "83:" + new string('a', 128), "80:" + new string('a', 72) }, Packets(log, start));
+            }
+            finally
+            {
+                oval.UseApiResponses = false;
+            }
+        }
+
+        [Fact]
+        public void ProgramThatDoesNotCompileSendsNothing()
+        {
+            IOvalControl oval = Oval("Ollie");
+            var log = SimulatedRobot.Get("Ollie").Commands;
+            int emptied = 0;
+            oval.OvalQueueEmptied += r => emptied++;
+            int start = log.Count;
+
+            oval.SendOval(new[] { "a();", "  " });
+            Frames(2);
+
+            Assert.Empty(Packets(log, start));
+            Assert.Equal(0, emptied);
+        }
+
+        [Fact]
+        public void SendOvalWhileNotOnlineSendsNothing()
+        {
+            var log = SimulatedRobot.Get("BB-8").Commands;
+            int start = log.Count;
+            RobotChangedStateDelegate connected = delegate(IRobot r, RobotState previous, RobotState state)
+            {
+                if (r.Identifier == "BB-8" && state == RobotState.Connected)
+                {
+                    ((IOvalCompatibleRobot)r).OvalControl.SendOval("a();");
+                }
+            };
+            Provider.RobotChangedState += connected;
+            ConnectOnline("BB-8");
+            Provider.RobotChangedState -= connected;
+
+            Assert.Empty(Packets(log, start));
+        }
+
+        [Theory]
+        [InlineData("Ollie")]
+        [InlineData("BB-8")]
+        public void SynchronizeWithRobotsHashLoadsLibrary(string name)
+        {
+            IOvalControl oval = Oval(name);
+            var robot = SimulatedRobot.Get(name);
+            uint saved = robot.StashHashes[1];
+            robot.StashHashes[1] = 0x12345678;
+            try
+            {
+                int complete = 0;
+                oval.SynchronizeProgramsComplete += r => complete++;
+                int start = robot.Commands.Count;
+
+                oval.SynchronizePrograms(1, 0x12345678, new[] { "a();" });
+                Frames(2);
+                Assert.Equal(new[] { "84:", "80:" + LoadStash1 }, Packets(robot.Commands, start));
+                Assert.Equal(0, complete);
+
+                Notify(name, 1f, 1f, 65f, 107f, 107f, 116f, 97f);
+                Assert.Equal(1, complete);
+            }
+            finally
+            {
+                robot.StashHashes[1] = saved;
+            }
+        }
+
+        [Theory]
+        [InlineData("Ollie", 0xCAFEBABEu, 0x1111u, new[] { "84:", "80:a();", "80:b();", "80:" + SaveStash1, "84:" })]
+        [InlineData("BB-8", 0u, 0u, new[] { "80:a();", "80:b();", "80:" + SaveStash1, "84:" })]
+        public void SynchronizeWithOtherHashSendsAndSavesPrograms(string name, uint robotHash, uint givenHash, string[] expected)
+        {
+            IOvalControl oval = Oval(name);
+            var robot = SimulatedRobot.Get(name);
+            uint saved = robot.StashHashes[1];
+            robot.StashHashes[1] = robotHash;
+            try
+            {
+                var changed = new List<string>();
+                oval.OvalStashHashChanged += (r, stash, hash) => changed.Add(stash + ":" + hash);
+                oval.SynchronizeProgramsComplete += r => changed.Add("complete");
+                int start = robot.Commands.Count;
+
+                oval.SynchronizePrograms(1, givenHash, new[] { "a();", "b();" });
+                Frames(3);
+                oval.SynchronizePrograms(1, givenHash, new[] { "c();" });
+                Frames(2);
+                Assert.Empty(changed);
+
+                Notify(name, 1f, 0f, 65f, 107f, 107f, 116f, 97f);
+                Assert.Equal(expected, Packets(robot.Commands, start));
+                Assert.Equal(new[] { "1:" + robotHash, "complete" }, changed);
+            }
+            finally
+            {
+                robot.StashHashes[1] = saved;
+            }
+        }
+
+        [Fact]
+        public void OvalNotificationRaisesItsFloats()
+        {
+            IOvalControl oval = Oval("BB-8");
+            float[] values = null;
+            oval.OvalNotificationReceived += (r, v) => values = v;
+
+            Notify("BB-8", 1.5f, -2f, 1000.25f);
+
+            Assert.Equal(new[] { 1.5f, -2f, 1000.25f }, values);
+        }
+
+        [Fact]
+        public void RuntimeExceptionArrivesAsItsMessage()
+        {
+            IRobot robot = ConnectOnline("Ollie");
+            AsyncMessage received = null;
+            robot.ReceivedAsyncMessage += (r, m) => received = m;
+
+            BridgeBase.Instance.Dispatch(BridgeUpdateFactory.CreateAsyncUpdate("Ollie", 0x02, 0x12, new byte[] { 0x05, 0x01 }));
+            Frames(1);
+
+            Assert.IsType<OvmRuntimeExceptionMessage>(received);
+        }
+
+        [Fact]
+        public void ResetOvmSendsResetAndRaisesOvmDidReset()
+        {
+            IOvalControl oval = Oval("Ollie");
+            int reset = 0;
+            oval.OvmDidReset += r => reset++;
+
+            var sent = CommandsSent("Ollie", oval.ResetOvm);
+
+            Assert.Equal("81:01", Describe(sent[0]));
+            Assert.Equal(1, reset);
+        }
+
+        [Fact]
+        public void DisconnectDropsWhatWasQueued()
+        {
+            IOvalControl oval = Oval("Ollie");
+            var log = SimulatedRobot.Get("Ollie").Commands;
+            // the robot's answers to the first packet are lost: the rest stays queued
+            Hold(delegate { oval.SendOval(new[] { LongProgram, "b" }); });
+            IRobot robot = Find("Ollie");
+            robot.Disconnect();
+            Assert.True(FramesUntil(delegate { return robot.State == RobotState.Disconnected; }));
+            int start = log.Count;
+
+            ConnectOnline("Ollie");
+            oval.SendOval("c");
+            Frames(2);
+
+            Assert.Equal(new[] { "80:c" }, Packets(log, start));
+        }
+
+        [Fact]
+        public void SyncPagesWritesOnlyPagesWhoseCrcDiffers()
+        {
+            IPersistentPageControl pages = Pages();
+            var robot = SimulatedRobot.Get("BB-8");
+            uint[] saved = (uint[])robot.PageCrcs.Clone();
+            try
+            {
+                var page1 = new PersistentPage(1, new byte[] { 1, 2, 3, 4 });
+                var page3 = new PersistentPage(3, Encoding.ASCII.GetBytes("page three"));
+                robot.PageCrcs[0] = page1.LocalCrc;
+                robot.PageCrcs[2] = page1.LocalCrc;
+                ushort[] updated = null;
+                pages.SyncPagesComplete += (r, ids) => updated = ids;
+
+                var sent = CommandsSent("BB-8", delegate { pages.SyncPages(new[] { page1, page3 }); });
+
+                var written = new byte[0x7FE];
+                written[1] = 3;
+                Array.Copy(page3.PageData, 0, written, 2, 0x7FC);
+                Assert.Equal(new[] { "91:0001", "91:0003", "90:" + BitConverter.ToString(written).Replace("-", "") }, sent.ConvertAll(Describe));
+                Assert.Equal(new ushort[] { 3 }, updated);
+
+                // the robot now holds both pages: nothing is written and no id reported
+                sent = CommandsSent("BB-8", delegate { pages.SyncPages(new[] { page1, page3 }); });
+                Assert.Equal(new[] { "91:0001", "91:0003" }, sent.ConvertAll(Describe));
+                Assert.Empty(updated);
+            }
+            finally
+            {
+                Array.Copy(saved, robot.PageCrcs, saved.Length);
+            }
+        }
+
+        [Theory]
+        [InlineData((ushort)0)]
+        [InlineData((ushort)6)]
+        public void PageOutsideOneToFiveIsRefused(ushort pageId)
+        {
+            IPersistentPageControl pages = Pages();
+            var sent = CommandsSent("BB-8", delegate
+            {
+                Assert.Throws<ArgumentOutOfRangeException>(delegate { pages.SyncPages(new[] { new PersistentPage(1, new byte[0]), new PersistentPage(pageId, new byte[0]) }); });
+            });
+            Assert.Empty(sent);
+
+            sent = CommandsSent("BB-8", delegate { pages.SyncPage(new PersistentPage(2, new byte[0])); });
+            Assert.Equal("91:0002", Describe(sent[0]));
+        }
+
+        [Fact]
+        public void SecondSyncWhileSyncingIsRefused()
+        {
+            IPersistentPageControl pages = Pages();
+            var completed = new List<int>();
+            pages.SyncPagesComplete += (r, ids) => completed.Add(ids.Length);
+            var page = new PersistentPage(4, new byte[0]);
+            uint saved = SimulatedRobot.Get("BB-8").PageCrcs[3];
+            SimulatedRobot.Get("BB-8").PageCrcs[3] = page.LocalCrc;
+            try
+            {
+                var sent = CommandsSent("BB-8", delegate
+                {
+                    pages.SyncPage(page);
+                    pages.SyncPage(new PersistentPage(5, new byte[0]));
+                });
+
+                Assert.Equal(new[] { "91:0004" }, sent.ConvertAll(Describe));
+                Assert.Equal(new[] { 0 }, completed);
+            }
+            finally
+            {
+                SimulatedRobot.Get("BB-8").PageCrcs[3] = saved;
+            }
+        }
+
+        [Fact]
+        public void DisconnectDuringSyncAbortsIt()
+        {
+            IPersistentPageControl pages = Pages();
+            int completed = 0;
+            pages.SyncPagesComplete += (r, ids) => completed++;
+            var log = SimulatedRobot.Get("BB-8").Commands;
+            int start = log.Count;
+            IRobot robot = Find("BB-8");
+
+            pages.SyncPages(new[] { new PersistentPage(1, new byte[] { 9 }), new PersistentPage(2, new byte[] { 9 }) });
+            robot.Disconnect();
+            Assert.True(FramesUntil(delegate { return robot.State == RobotState.Disconnected; }));
+
+            Assert.Equal(new[] { "91:0001", "22:0000000000" }, log.GetRange(start, log.Count - start).ConvertAll(Describe));
+            Assert.Equal(0, completed);
+
+            // the aborted sync no longer holds the control
+            ConnectOnline("BB-8");
+            var sent = CommandsSent("BB-8", delegate { pages.SyncPage(new PersistentPage(2, new byte[0])); });
+            Assert.Equal("91:0002", Describe(sent[0]));
+        }
+
+        private static IOvalControl Oval(string name)
+        {
+            return ((IOvalCompatibleRobot)ConnectOnline(name)).OvalControl;
+        }
+
+        private static IPersistentPageControl Pages()
+        {
+            return ((BB8)ConnectOnline("BB-8")).PersistentPageControl;
+        }
+
+        // the robot sends an OVAL notification (async 0x13) of little-endian floats
+        private static void Notify(string name, params float[] values)
+        {
+            var data = new byte[values.Length * 4];
+            for (int i = 0; i < values.Length; i++)
+            {
+                Array.Copy(BitConverter.GetBytes(values[i]), 0, data, i * 4, 4);
+            }
+            BridgeBase.Instance.Dispatch(BridgeUpdateFactory.CreateAsyncUpdate(name, 0x02, 0x13, data));
+            Frames(1);
+        }
+
+        // the OVAL commands (02/80, 02/83 with their text, 02/84) that reached the robot since start
+        private static List<string> Packets(List<ReceivedCommand> log, int start)
+        {
+            var packets = new List<string>();
+            for (int i = start; i < log.Count; i++)
+            {
+                ReceivedCommand c = log[i];
+                if (c.DeviceId == 0x02 && (c.CommandId == 0x80 || c.CommandId == 0x83 || c.CommandId == 0x84))
+                {
+                    packets.Add(c.CommandId.ToString("X2") + ":" + Encoding.UTF8.GetString(c.Data));
+                }
+            }
+            return packets;
+        }
+
+        private static string Describe(ReceivedCommand command)
+        {
+            return command.CommandId.ToString("X2") + ":" + BitConverter.ToString(command.Data).Replace("-", "");
+        }
+
+        // runs the action while the robots' answers are held back instead of reaching the SDK, and gives them
+        private static List<IBridgeUpdate> Hold(Action action)
+        {
+            var holder = new HoldingBridge();
+            BridgeBase.Instance.SetHighLevelBridge(holder);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                BridgeBase.Instance.SetHighLevelBridge(SytavanBridgeBehaviour.Instance);
+            }
+            return holder.Held;
+        }
+
+        // hands the held updates of the given kind on, as the radio would have, and runs a frame
+        private static void Release(List<IBridgeUpdate> held, string kind)
+        {
+            foreach (IBridgeUpdate update in held.ToArray())
+            {
+                if (update.GetType().Name == kind)
+                {
+                    held.Remove(update);
+                    BridgeBase.Instance.Dispatch(update);
+                }
+            }
+            Frames(1);
+        }
+
+        private sealed class HoldingBridge : IHighLevelBridge
+        {
+            public readonly List<IBridgeUpdate> Held = new List<IBridgeUpdate>();
+
+            public event ApplicationBackgroundStateChangedDelegate ApplicationBackgroundStateChanged { add { } remove { } }
+
+            public void ReceiveBridgeUpdate(IBridgeUpdate update)
+            {
+                Held.Add(update);
+            }
+
+            public void AssumeControl() { }
+        }
+    }
+}
