@@ -48,6 +48,11 @@ namespace RennoVex.Utils
             return ToUnsigned(data, offset, 8, littleEndian);
         }
 
+        public static void WriteUInt16(ushort value, byte[] buffer, int offset)
+        {
+            UnsignedValueToByteArray(value, 2).CopyTo(buffer, offset);
+        }
+
         public static void WriteUInt32(uint value, byte[] buffer, int offset)
         {
             UnsignedValueToByteArray(value, 4).CopyTo(buffer, offset);

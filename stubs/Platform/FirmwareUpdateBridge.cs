@@ -12,10 +12,10 @@ namespace RennoVex.Platform
 {
     public class FirmwareUpdateBridge : IFirmwareUpdateBridge
     {
-        public const float LatestVersion = 3.50f;
-
         private const byte LatestMainAppVersion = 3;
         private const byte LatestMainAppRevision = 50;
+
+        public const float LatestVersion = LatestMainAppVersion + LatestMainAppRevision / 100f;
         private const int ProgressSteps = 4;
 
         public string GetUpdateVersion(string robotId)

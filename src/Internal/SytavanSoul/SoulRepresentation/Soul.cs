@@ -59,10 +59,7 @@ namespace RennoVex.Internal.SytavanSoul.SoulRepresentation
             ReadModifiers();
 
             ushort[] availableCounts = new ushort[ConsumableCount];
-            for (int i = 0; i < ConsumableCount; i++)
-            {
-                availableCounts[i] = BitUtils.ToUInt16(_rawSoul, SoulFormatIndexConstants.AvailableConsumables + i * 2, false);
-            }
+            SoulModifiers.ReadUInt16s(_rawSoul, SoulFormatIndexConstants.AvailableConsumables, availableCounts);
             ConsumableManager = new SoulConsumableManager(availableCounts, Modifiers.ConsumablesMacroId);
         }
 
@@ -102,21 +99,17 @@ namespace RennoVex.Internal.SytavanSoul.SoulRepresentation
             get
             {
                 byte[] raw = (byte[])_rawSoul.Clone();
-                WriteUInt16(_numberOfCommits, raw, SoulFormatIndexConstants.NumberOfCommits);
+                BitUtils.WriteUInt16(_numberOfCommits, raw, SoulFormatIndexConstants.NumberOfCommits);
                 BitUtils.WriteUInt32(_robotXp, raw, SoulFormatIndexConstants.RobotXp);
                 BitUtils.WriteUInt32(Cores, raw, SoulFormatIndexConstants.Cores);
-                WriteUInt16(RobotLevel, raw, SoulFormatIndexConstants.RobotLevel);
-                WriteUInt16(AttributePoints, raw, SoulFormatIndexConstants.AttributePoints);
+                BitUtils.WriteUInt16(RobotLevel, raw, SoulFormatIndexConstants.RobotLevel);
+                BitUtils.WriteUInt16(AttributePoints, raw, SoulFormatIndexConstants.AttributePoints);
                 for (int i = 0; i < AttributeCount; i++)
                 {
-                    WriteUInt16(_attributes[i].SkillLevel, raw, SoulFormatIndexConstants.SpeedModifierSkillLevel + i * 2);
+                    BitUtils.WriteUInt16(_attributes[i].SkillLevel, raw, SoulFormatIndexConstants.SpeedModifierSkillLevel + i * 2);
                 }
-                WriteUInt16(BoostMeterLevel, raw, SoulFormatIndexConstants.BoostMeterLevel);
-                ushort[] availableCounts = ConsumableManager.GetAvailableCounts();
-                for (int i = 0; i < ConsumableCount; i++)
-                {
-                    WriteUInt16(availableCounts[i], raw, SoulFormatIndexConstants.AvailableConsumables + i * 2);
-                }
+                BitUtils.WriteUInt16(BoostMeterLevel, raw, SoulFormatIndexConstants.BoostMeterLevel);
+                SoulModifiers.WriteUInt16s(ConsumableManager.GetAvailableCounts(), raw, SoulFormatIndexConstants.AvailableConsumables);
                 BitUtils.WriteUInt64(SuperSecretFlagsBank1, raw, SoulFormatIndexConstants.SuperSecretBitMask1);
                 BitUtils.WriteUInt64(SuperSecretFlagsBank2, raw, SoulFormatIndexConstants.SuperSecretBitMask2);
                 BitUtils.WriteUInt64(SuperSecretFlagsBank3, raw, SoulFormatIndexConstants.SuperSecretBitMask3);
@@ -355,7 +348,7 @@ namespace RennoVex.Internal.SytavanSoul.SoulRepresentation
             {
                 return false;
             }
-            BoostMeterLevel = Modifiers.Boost.GetTuningAtCurrentSkillLevel();
+            FreeRefillBoost();
             return true;
         }
 
@@ -363,11 +356,6 @@ namespace RennoVex.Internal.SytavanSoul.SoulRepresentation
         public void FreeRefillBoost()
         {
             BoostMeterLevel = Modifiers.Boost.GetTuningAtCurrentSkillLevel();
-        }
-
-        internal static void WriteUInt16(ushort value, byte[] buffer, int offset)
-        {
-            BitUtils.UnsignedValueToByteArray(value, 2).CopyTo(buffer, offset);
         }
 
         private void ReadModifiers()

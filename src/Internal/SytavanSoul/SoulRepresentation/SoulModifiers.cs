@@ -129,26 +129,26 @@ namespace RennoVex.Internal.SytavanSoul.SoulRepresentation
 
         public void Write(byte[] raw)
         {
-            Soul.WriteUInt16(Version, raw, SoulFormatIndexConstants.ModifiersVersion);
+            BitUtils.WriteUInt16(Version, raw, SoulFormatIndexConstants.ModifiersVersion);
             for (int i = 0; i < Soul.ConsumableCount; i++)
             {
-                Soul.WriteUInt16(ConsumablesCost[i], raw, SoulFormatIndexConstants.ConsumablesCost + i * 2);
+                BitUtils.WriteUInt16(ConsumablesCost[i], raw, SoulFormatIndexConstants.ConsumablesCost + i * 2);
                 raw[SoulFormatIndexConstants.ConsumablesMacroId + i] = ConsumablesMacroId[i];
             }
-            Soul.WriteUInt16(BoostRefillCost, raw, SoulFormatIndexConstants.BoostRefillCost);
-            Soul.WriteUInt16(CoresRefillCost, raw, SoulFormatIndexConstants.CoresRefillCost);
-            Soul.WriteUInt16(StartingXpPerMinute, raw, SoulFormatIndexConstants.StartingXpPerMinute);
-            Soul.WriteUInt16((ushort)Math.Round(XpPerMinuteScalingFactor * FixedPointScale), raw, SoulFormatIndexConstants.XpPerMinuteScalingFactor);
-            Soul.WriteUInt16((ushort)Math.Round(StartingXp), raw, SoulFormatIndexConstants.StartingXp);
-            Soul.WriteUInt16((ushort)Math.Round(LevelingExponent * FixedPointScale), raw, SoulFormatIndexConstants.LevelingExponent);
+            BitUtils.WriteUInt16(BoostRefillCost, raw, SoulFormatIndexConstants.BoostRefillCost);
+            BitUtils.WriteUInt16(CoresRefillCost, raw, SoulFormatIndexConstants.CoresRefillCost);
+            BitUtils.WriteUInt16(StartingXpPerMinute, raw, SoulFormatIndexConstants.StartingXpPerMinute);
+            BitUtils.WriteUInt16((ushort)Math.Round(XpPerMinuteScalingFactor * FixedPointScale), raw, SoulFormatIndexConstants.XpPerMinuteScalingFactor);
+            BitUtils.WriteUInt16((ushort)Math.Round(StartingXp), raw, SoulFormatIndexConstants.StartingXp);
+            BitUtils.WriteUInt16((ushort)Math.Round(LevelingExponent * FixedPointScale), raw, SoulFormatIndexConstants.LevelingExponent);
             WriteUInt16s(Speed.Tunings, raw, SoulFormatIndexConstants.SpeedTuning);
             WriteUInt16s(Boost.Tunings, raw, SoulFormatIndexConstants.BoostTuning);
             WriteUInt16s(Brightness.Tunings, raw, SoulFormatIndexConstants.BrightnessTuning);
             WriteUInt16s(Cores.Tunings, raw, SoulFormatIndexConstants.CoresTuning);
             WriteUInt16s(CostsToUnlockLevel, raw, SoulFormatIndexConstants.CostsToUnlockLevel);
             WriteUInt16s(AttributesPerLevel, raw, SoulFormatIndexConstants.AttributesPerLevel);
-            Soul.WriteUInt16(Boost.RegrowthRate, raw, SoulFormatIndexConstants.BoostRegrowthRate);
-            Soul.WriteUInt16(Cores.RegrowthRate, raw, SoulFormatIndexConstants.CoresRegrowthRate);
+            BitUtils.WriteUInt16(Boost.RegrowthRate, raw, SoulFormatIndexConstants.BoostRegrowthRate);
+            BitUtils.WriteUInt16(Cores.RegrowthRate, raw, SoulFormatIndexConstants.CoresRegrowthRate);
         }
 
         private static void SetTunings(SoulAttributeModifier modifier, ushort level0, ushort level1, ushort level2, ushort level3)
@@ -159,7 +159,7 @@ namespace RennoVex.Internal.SytavanSoul.SoulRepresentation
             modifier.Tunings[3] = level3;
         }
 
-        private static void ReadUInt16s(byte[] raw, int offset, ushort[] values)
+        internal static void ReadUInt16s(byte[] raw, int offset, ushort[] values)
         {
             for (int i = 0; i < values.Length; i++)
             {
@@ -167,11 +167,11 @@ namespace RennoVex.Internal.SytavanSoul.SoulRepresentation
             }
         }
 
-        private static void WriteUInt16s(ushort[] values, byte[] raw, int offset)
+        internal static void WriteUInt16s(ushort[] values, byte[] raw, int offset)
         {
             for (int i = 0; i < values.Length; i++)
             {
-                Soul.WriteUInt16(values[i], raw, offset + i * 2);
+                BitUtils.WriteUInt16(values[i], raw, offset + i * 2);
             }
         }
     }

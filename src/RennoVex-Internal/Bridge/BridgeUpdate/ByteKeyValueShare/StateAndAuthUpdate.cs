@@ -22,9 +22,9 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate.ByteKeyValueShare
             _destination = destination;
         }
 
-        private static readonly RennoVex.ByteKeyValueShare.ICentral _central = (RennoVex.ByteKeyValueShare.ICentral)Type.GetType(CentralTypeIdentifier).GetProperty(InstanceIdentifier, InstanceBindingFlags).GetValue(null, null);
+        internal static readonly RennoVex.ByteKeyValueShare.ICentral _central = (RennoVex.ByteKeyValueShare.ICentral)Type.GetType(CentralTypeIdentifier).GetProperty(InstanceIdentifier, InstanceBindingFlags).GetValue(null, null);
 
-        private static readonly RennoVex.ByteKeyValueShare.IPeripheral _peripheral = (RennoVex.ByteKeyValueShare.IPeripheral)Type.GetType(PeripheralTypeIdentifier).GetProperty(InstanceIdentifier, InstanceBindingFlags).GetValue(null, null);
+        internal static readonly RennoVex.ByteKeyValueShare.IPeripheral _peripheral = (RennoVex.ByteKeyValueShare.IPeripheral)Type.GetType(PeripheralTypeIdentifier).GetProperty(InstanceIdentifier, InstanceBindingFlags).GetValue(null, null);
 
 
 

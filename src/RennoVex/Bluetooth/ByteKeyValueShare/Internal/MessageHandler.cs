@@ -1,5 +1,4 @@
-using System;
-using System.Reflection;
+using RennoVex.Internal.Bridge.BridgeUpdate.ByteKeyValueShare;
 using RennoVex.Utils;
 
 namespace RennoVex.ByteKeyValueShare.Internal
@@ -9,19 +8,9 @@ namespace RennoVex.ByteKeyValueShare.Internal
     /// </summary>
     class MessageHandler : LazySingleton<MessageHandler>
     {
-        const string CentralTypeIdentifier = "RennoVex.Platform.ByteKeyValueShare.Central, Assembly-CSharp-firstpass";
-        const string PeripheralTypeIdentifier = "RennoVex.Platform.ByteKeyValueShare.Peripheral, Assembly-CSharp-firstpass";
-        const string InstanceIdentifier = "Instance";
-        const BindingFlags InstanceBindingFlags = BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy;
-
-        ICentral _central;
-        IPeripheral _peripheral;
-
-        protected override void Init()
-        {
-            _central = (ICentral)Type.GetType(CentralTypeIdentifier).GetProperty(InstanceIdentifier, InstanceBindingFlags).GetValue(null, null);
-            _peripheral = (IPeripheral)Type.GetType(PeripheralTypeIdentifier).GetProperty(InstanceIdentifier, InstanceBindingFlags).GetValue(null, null);
-        }
+        // the platform's link managers, as the connection state updates find them
+        readonly ICentral _central = ConnectionStateUpdate._central;
+        readonly IPeripheral _peripheral = ConnectionStateUpdate._peripheral;
 
         internal void HandleInboundMessage(byte key, byte[] value, LeDeviceRole destination)
         {
