@@ -161,6 +161,7 @@ namespace RennoVex.Tests
             Assert.Equal(1, soul.CurrentLevel);
             Assert.Equal(1, soul.AttributePoints);
             Assert.Equal(20 / XpForLevel2, soul.Experience, 2);
+            Assert.Equal(experience[2], soul.Experience, 3);
         }
 
         [Theory]

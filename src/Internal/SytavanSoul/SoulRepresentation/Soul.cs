@@ -164,7 +164,7 @@ namespace RennoVex.Internal.SytavanSoul.SoulRepresentation
                 double xpForNextLevel = XpForNextLevel;
                 return xpForNextLevel > 0 ? (float)Math.Min(1.0, _robotXp / xpForNextLevel) : 0f;
             }
-            set { _robotXp = (uint)(value * XpForNextLevel); }
+            set { _robotXp = (uint)Math.Round(value * XpForNextLevel); }
         }
 
         /// <summary>
