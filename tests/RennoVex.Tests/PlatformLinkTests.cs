@@ -273,6 +273,26 @@ namespace RennoVex.Tests
                 after.Stop();
             }
         }
+
+        [Fact]
+        public void AppleWatchConnectedUpdatesReachTheGameOnTheNextFrame()
+        {
+            var seen = new List<bool>();
+            SytavanBridgeBehaviour.AppleWatchConnectedUpdateDelegate handler = delegate(bool isConnected) { seen.Add(isConnected); };
+            SytavanBridgeBehaviour.Instance.AppleWatchConnectedUpdate += handler;
+            try
+            {
+                BridgeBase.Instance.Dispatch(BridgeUpdateFactory.CreateAppleWatchConnectedUpdate(true));
+                BridgeBase.Instance.Dispatch(BridgeUpdateFactory.CreateAppleWatchConnectedUpdate(false));
+                Assert.Empty(seen);
+                Frames(1);
+            }
+            finally
+            {
+                SytavanBridgeBehaviour.Instance.AppleWatchConnectedUpdate -= handler;
+            }
+            Assert.Equal(new[] { true, false }, seen);
+        }
     }
 
     public class PlatformLinkSignalStrengthTests : RobotTestBase

@@ -193,6 +193,14 @@ namespace RennoVex.Internal
                 _applicationBackgroundStateChangedInvoker(pause);
             }
         }
+
+        internal void HandleAppleWatchConnected(bool connected)
+        {
+            if (_appleWatchConnectedUpdateInvoker != null)
+            {
+                _appleWatchConnectedUpdateInvoker(connected);
+            }
+        }
         #endregion
     }
 

@@ -17,7 +17,7 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate
 
         public void Perform()
         {
-
+            SytavanBridgeBehaviour.Instance.HandleAppleWatchConnected(Connected);
         }
 
         #endregion
