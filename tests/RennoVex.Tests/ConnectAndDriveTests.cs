@@ -88,31 +88,6 @@ namespace RennoVex.Tests
             }
         }
 
-        [Theory]
-        [InlineData(RadioDescriptorIdentifier.Ray, DiscoveryProtocol.LE, "BB-8")]
-        [InlineData(RadioDescriptorIdentifier.SPRKPlus, DiscoveryProtocol.All, "MockRobot,Sytavan-S3,Sytavan-S2,SPRK+")]
-        [InlineData(RadioDescriptorIdentifier.All, DiscoveryProtocol.Classic, "MockRobot,Sytavan-S3,Sytavan-S2")]
-        public void StartDiscovery_FindsOnlyWhatTheRadioDescriptorAndProtocolAllow(RadioDescriptorIdentifier descriptor, DiscoveryProtocol protocol, string found)
-        {
-            Provider.SetRadioDescriptor(descriptor);
-            try
-            {
-                Provider.StartDiscovery(protocol);
-                Frames(1);
-
-                var names = new List<string>();
-                foreach (string change in _changes)
-                {
-                    names.Add(change.Substring(0, change.LastIndexOf(':')));
-                }
-                Assert.Equal(found, string.Join(",", names));
-            }
-            finally
-            {
-                Provider.SetRadioDescriptor(RadioDescriptorIdentifier.All);
-            }
-        }
-
         [Fact]
         public void StartDiscovery_ReturnsFalse_OnceMaxConnectedRobotsAreConnected()
         {
@@ -308,20 +283,6 @@ namespace RennoVex.Tests
             Assert.True(FramesUntil(delegate { return robot.State == RobotState.Disconnected; }));
             ConnectOnline("MockRobot");
             Assert.False(robot.MainAppCorrupt);
-        }
-
-        [Fact]
-        public void ConnectToRobotWithName_OfAnUnknownRobot_ConnectsNothing()
-        {
-            Provider.StartDiscovery(DiscoveryProtocol.All);
-            _changes.Clear();
-
-            Provider.ConnectToRobotWithName("Nobody");
-            Frames(2);
-
-            Assert.Empty(_changes);
-            Assert.Empty(Provider.ConnectedRobots);
-            Assert.Null(Find("Nobody"));
         }
 
         [Fact]

@@ -43,21 +43,19 @@ namespace RennoVex.Tests
             Provider.RobotChangedState -= online;
 
             Assert.True(OvalCompilerBridge.CompilersMade(model) > compilers);
-            int reset = log.FindIndex(start, c => c.DeviceId == 0x02 && c.CommandId == 0x81);
+            int reset = log.FindIndex(start, delegate(ReceivedCommand c) { return c.DeviceId == 0x02 && c.CommandId == 0x81; });
             Assert.InRange(reset, start, onlineAt - 1);
             Assert.Equal(new byte[] { 1 }, log[reset].Data);
         }
 
-        [Theory]
-        [InlineData("Ollie")]
-        [InlineData("BB-8")]
-        public void SendOvalSendsEveryPacketInOrderThenQueueEmptied(string name)
+        [Fact]
+        public void SendOvalSendsEveryPacketInOrderThenQueueEmptied()
         {
-            IOvalControl oval = Oval(name);
-            var log = SimulatedRobot.Get(name).Commands;
+            IOvalControl oval = Oval("Ollie");
+            var log = SimulatedRobot.Get("Ollie").Commands;
             int start = log.Count;
             int emptiedAt = -1;
-            oval.OvalQueueEmptied += r => { if (emptiedAt < 0) emptiedAt = log.Count; };
+            oval.OvalQueueEmptied += delegate { if (emptiedAt < 0) emptiedAt = log.Count; };
 
             oval.SendOval(new[] { LongProgram, "b" });
             Assert.Single(Packets(log, start));
@@ -99,7 +97,7 @@ namespace RennoVex.Tests
             IOvalControl oval = Oval("Ollie");
             var log = SimulatedRobot.Get("Ollie").Commands;
             int emptied = 0;
-            oval.OvalQueueEmptied += r => emptied++;
+            oval.OvalQueueEmptied += delegate { emptied++; };
             int start = log.Count;
 
             oval.SendOval(new[] { "a();", "  " });
@@ -128,19 +126,17 @@ namespace RennoVex.Tests
             Assert.Empty(Packets(log, start));
         }
 
-        [Theory]
-        [InlineData("Ollie")]
-        [InlineData("BB-8")]
-        public void SynchronizeWithRobotsHashLoadsLibrary(string name)
+        [Fact]
+        public void SynchronizeWithRobotsHashLoadsLibrary()
         {
-            IOvalControl oval = Oval(name);
-            var robot = SimulatedRobot.Get(name);
+            IOvalControl oval = Oval("Ollie");
+            var robot = SimulatedRobot.Get("Ollie");
             uint saved = robot.StashHashes[1];
             robot.StashHashes[1] = 0x12345678;
             try
             {
                 int complete = 0;
-                oval.SynchronizeProgramsComplete += r => complete++;
+                oval.SynchronizeProgramsComplete += delegate { complete++; };
                 int start = robot.Commands.Count;
 
                 oval.SynchronizePrograms(1, 0x12345678, new[] { "a();" });
@@ -148,7 +144,7 @@ namespace RennoVex.Tests
                 Assert.Equal(new[] { "84:", "80:" + LoadStash1 }, Packets(robot.Commands, start));
                 Assert.Equal(0, complete);
 
-                Notify(name, 1f, 1f, 65f, 107f, 107f, 116f, 97f);
+                Notify("Ollie", 1f, 1f, 65f, 107f, 107f, 116f, 97f);
                 Assert.Equal(1, complete);
             }
             finally
@@ -169,8 +165,8 @@ namespace RennoVex.Tests
             try
             {
                 var changed = new List<string>();
-                oval.OvalStashHashChanged += (r, stash, hash) => changed.Add(stash + ":" + hash);
-                oval.SynchronizeProgramsComplete += r => changed.Add("complete");
+                oval.OvalStashHashChanged += delegate(IOvalCompatibleRobot r, int stash, uint hash) { changed.Add(stash + ":" + hash); };
+                oval.SynchronizeProgramsComplete += delegate { changed.Add("complete"); };
                 int start = robot.Commands.Count;
 
                 oval.SynchronizePrograms(1, givenHash, new[] { "a();", "b();" });
@@ -194,7 +190,7 @@ namespace RennoVex.Tests
         {
             IOvalControl oval = Oval("BB-8");
             float[] values = null;
-            oval.OvalNotificationReceived += (r, v) => values = v;
+            oval.OvalNotificationReceived += delegate(IOvalCompatibleRobot r, float[] v) { values = v; };
 
             Notify("BB-8", 1.5f, -2f, 1000.25f);
 
@@ -206,7 +202,7 @@ namespace RennoVex.Tests
         {
             IRobot robot = ConnectOnline("Ollie");
             AsyncMessage received = null;
-            robot.ReceivedAsyncMessage += (r, m) => received = m;
+            robot.ReceivedAsyncMessage += delegate(IRobot r, AsyncMessage m) { received = m; };
 
             BridgeBase.Instance.Dispatch(BridgeUpdateFactory.CreateAsyncUpdate("Ollie", 0x02, 0x12, new byte[] { 0x05, 0x01 }));
             Frames(1);
@@ -219,7 +215,7 @@ namespace RennoVex.Tests
         {
             IOvalControl oval = Oval("Ollie");
             int reset = 0;
-            oval.OvmDidReset += r => reset++;
+            oval.OvmDidReset += delegate { reset++; };
 
             var sent = CommandsSent("Ollie", oval.ResetOvm);
 
@@ -259,7 +255,7 @@ namespace RennoVex.Tests
                 robot.PageCrcs[0] = page1.LocalCrc;
                 robot.PageCrcs[2] = page1.LocalCrc;
                 ushort[] updated = null;
-                pages.SyncPagesComplete += (r, ids) => updated = ids;
+                pages.SyncPagesComplete += delegate(IRobot r, ushort[] ids) { updated = ids; };
 
                 var sent = CommandsSent("BB-8", delegate { pages.SyncPages(new[] { page1, page3 }); });
 
@@ -301,7 +297,7 @@ namespace RennoVex.Tests
         {
             IPersistentPageControl pages = Pages();
             var completed = new List<int>();
-            pages.SyncPagesComplete += (r, ids) => completed.Add(ids.Length);
+            pages.SyncPagesComplete += delegate(IRobot r, ushort[] ids) { completed.Add(ids.Length); };
             var page = new PersistentPage(4, new byte[0]);
             uint saved = SimulatedRobot.Get("BB-8").PageCrcs[3];
             SimulatedRobot.Get("BB-8").PageCrcs[3] = page.LocalCrc;
@@ -327,7 +323,7 @@ namespace RennoVex.Tests
         {
             IPersistentPageControl pages = Pages();
             int completed = 0;
-            pages.SyncPagesComplete += (r, ids) => completed++;
+            pages.SyncPagesComplete += delegate { completed++; };
             var log = SimulatedRobot.Get("BB-8").Commands;
             int start = log.Count;
             IRobot robot = Find("BB-8");

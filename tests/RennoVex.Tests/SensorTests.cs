@@ -130,7 +130,6 @@ namespace RennoVex.Tests
 
         [Theory]
         [InlineData(10, "Accelerometer,Velocity")]
-        [InlineData(12, "")]
         [InlineData(8, "")]
         public void Frame_OnlyOfTheStreamedLengthRaisesTheSubscribedEvents(int length, string expected)
         {

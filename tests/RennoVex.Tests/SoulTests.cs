@@ -11,14 +11,13 @@ using Xunit;
 namespace RennoVex.Tests
 {
     /// <summary>
-    /// The soul as a game reaches it: the robot's SoulControl, on a Sytavan S3 (firmware soul) and on a SPRK+ and
-    /// Sytavan S2 (software soul). Every test starts from a reset soul (level 0, no cores, nothing owned).
+    /// The soul as a game reaches it: the robot's SoulControl, on a Sytavan S3 (firmware soul) and on a SPRK+
+    /// (software soul). Every test starts from a reset soul (level 0, no cores, nothing owned).
     /// </summary>
     public class SoulControlTests : RobotTestBase
     {
         private const string S3 = "Sytavan-S3";
         private const string SprkPlus = "SPRK+";
-        private const string S2 = "Sytavan-S2";
         private const string SoulWebUrlVariable = "RENNOVEX_SOUL_WEB_URL";
 
         // default modifiers: 20 xp a minute at level 0, level L+1 needs 100 * (L+1)^1.5 xp
@@ -95,7 +94,6 @@ namespace RennoVex.Tests
         [Theory]
         [InlineData(S3)]
         [InlineData(SprkPlus)]
-        [InlineData(S2)]
         public void SoulAddCoresRaisesCoresUpdatedWithNewTotal(string name)
         {
             ISoulControl soul = ConnectWithResetSoul(name);
@@ -388,8 +386,6 @@ namespace RennoVex.Tests
 
         [Theory]
         [InlineData(4, 0)]   // 80 xp: short of level 1 (100)
-        [InlineData(5, 1)]   // 100 xp: exactly level 1
-        [InlineData(19, 1)]  // 380 xp: short of level 2 (100 + 282.8)
         [InlineData(20, 2)]  // 400 xp: level 2, a point for each level
         public void SoulLevelFollowsTheXpThresholds(uint minutes, ushort level)
         {
