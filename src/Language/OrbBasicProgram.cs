@@ -40,7 +40,16 @@ namespace RennoVex.Language
                     ByteChunks.Add(chunk);
                     chunk = new List<byte>();
                 }
-                chunk.AddRange(lineBytes);
+                foreach (byte b in lineBytes)
+                {
+                    // a line longer than a chunk goes on in the next one
+                    if (chunk.Count == MaximumChunkSize)
+                    {
+                        ByteChunks.Add(chunk);
+                        chunk = new List<byte>();
+                    }
+                    chunk.Add(b);
+                }
             }
 
             if (chunk.Count > 0)

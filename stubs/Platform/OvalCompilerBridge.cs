@@ -32,6 +32,20 @@ namespace RennoVex.Platform
             }
         }
 
+        /// <summary>
+        /// Number of compilers made and not yet destroyed.
+        /// </summary>
+        public static int CompilersAlive
+        {
+            get
+            {
+                lock (_lock)
+                {
+                    return _compilers.Count;
+                }
+            }
+        }
+
         public static IntPtr CreateNewCompiler(int modelNumber)
         {
             lock (_lock)

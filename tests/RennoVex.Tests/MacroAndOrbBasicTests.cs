@@ -324,6 +324,42 @@ namespace RennoVex.Tests
             Assert.Equal(new byte[] { 0, 0x01, 0x2C }, sent[4].Data);
         }
 
+        [Fact]
+        public void AFragmentTheRobotRefusesEndsTheLoadSoTheProgramLoadsAgain()
+        {
+            IRobot robot = ConnectOnline(Robot);
+            var simulated = SimulatedRobot.Get(Robot);
+            byte mainAppVersion = simulated.MainAppVersion;
+            var program = new OrbBasicProgram(LongProgram());
+            ReceivedResponseHandler handler = delegate(IRobot r, DeviceResponse response)
+            {
+                if (response is EraseStorageResponse)
+                {
+                    // the first chunk is out and answered: the robot refuses the second
+                    simulated.MainAppVersion = 0;
+                }
+            };
+            robot.ReceivedResponse += handler;
+            try
+            {
+                robot.OrbBasicControl.ExecuteProgram(program);
+                Frames(3);
+            }
+            finally
+            {
+                robot.ReceivedResponse -= handler;
+                simulated.MainAppVersion = mainAppVersion;
+            }
+            var log = simulated.Commands;
+            int start = log.Count;
+
+            robot.OrbBasicControl.ExecuteProgram(program);
+            bool executed = FramesUntil(delegate { return log[log.Count - 1].CommandId == 0x62; });
+
+            Assert.True(executed);
+            Assert.Equal(new byte[] { 0x60, 0x61, 0x61, 0x63, 0x62 }, CommandIds(log.GetRange(start, log.Count - start)));
+        }
+
         [Theory]
         [InlineData("Abort", 0x63, new byte[0])]
         [InlineData("Input", 0x64, new byte[] { 0x01, 0x02, 0x03, 0x04 })]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Text;
 using RennoVex.AsyncMessages;
 using RennoVex.Internal;
@@ -144,6 +145,8 @@ namespace RennoVex.Tests
                 Assert.Equal(new[] { "84:", "80:" + LoadStash1 }, Packets(robot.Commands, start));
                 Assert.Equal(0, complete);
 
+                // another OVAL notification before the library's own leaves the load waiting for it
+                Notify("Ollie", 2f);
                 Notify("Ollie", 1f, 1f, 65f, 107f, 107f, 116f, 97f);
                 Assert.Equal(1, complete);
             }
@@ -183,6 +186,52 @@ namespace RennoVex.Tests
             {
                 robot.StashHashes[1] = saved;
             }
+        }
+
+        [Theory]
+        [InlineData(0x12345678u, 1f)]
+        [InlineData(0xCAFEBABEu, 0f)]
+        public void SynchronizeWithNoListenerEndsQuietly(uint robotHash, float operation)
+        {
+            IRobot robot = ConnectOnline("Ollie");
+            var simulated = SimulatedRobot.Get("Ollie");
+            uint saved = simulated.StashHashes[1];
+            simulated.StashHashes[1] = robotHash;
+            OvalControl control = NewControl(robot);
+            try
+            {
+                control.SynchronizePrograms(1, 0x12345678, new[] { "a();" });
+                Frames(3);
+
+                Assert.Null(Record.Exception(delegate { Notify("Ollie", 1f, operation, 65f, 107f, 107f, 116f, 97f); }));
+            }
+            finally
+            {
+                control.Dispose();
+                simulated.StashHashes[1] = saved;
+            }
+        }
+
+        [Fact]
+        public void ResetAndDisposeReleaseTheCompilerAndALateAnswerEndsQuietly()
+        {
+            IRobot robot = ConnectOnline("Ollie");
+            int alive = OvalCompilerBridge.CompilersAlive;
+            int handles = CompilerHandles();
+            OvalControl control = NewControl(robot);
+            control.ResetOvm();
+            Frames(1);
+            Assert.Equal(alive + 1, OvalCompilerBridge.CompilersAlive);
+            Assert.Equal(handles + 1, CompilerHandles());
+
+            // the answer to the last packet reaches the control after it was disposed
+            control.UseApiResponses = true;
+            List<IBridgeUpdate> held = Hold(delegate { control.SendOval("b"); });
+            control.Dispose();
+            Release(held, "ResponseUpdate");
+
+            Assert.Equal(alive, OvalCompilerBridge.CompilersAlive);
+            Assert.Equal(handles, CompilerHandles());
         }
 
         [Fact]
@@ -344,6 +393,22 @@ namespace RennoVex.Tests
         private static IOvalControl Oval(string name)
         {
             return ((IOvalCompatibleRobot)ConnectOnline(name)).OvalControl;
+        }
+
+        // a control of its own on the robot, with no listeners, initialized with a compiler
+        private static OvalControl NewControl(IRobot robot)
+        {
+            var control = new OvalControl((IOvalCompatibleRobot)robot);
+            control.Initialize();
+            Frames(1);
+            return control;
+        }
+
+        // the handles that compilers call back with, held by OvalControl
+        private static int CompilerHandles()
+        {
+            object handles = typeof(OvalControl).GetField("GCDictionary", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return ((System.Collections.ICollection)handles).Count;
         }
 
         private static IPersistentPageControl Pages()

@@ -364,7 +364,13 @@ namespace RennoVex.Internal.Control
             _synchronizeProgramsCompleteInvoker = null;
             _initializedInvoker = null;
 
-            // Drop native compiler
+            // Destroy native compiler and free the handle it calls back with
+            if (_nativeCompiler != IntPtr.Zero)
+            {
+                DestroyCompilerMethodInfo.Invoke(null, new object[] { _nativeCompiler });
+                GCDictionary.Remove(_compilerCallbackObject);
+                System.Runtime.InteropServices.GCHandle.FromIntPtr(_compilerCallbackObject).Free();
+            }
             _nativeCompiler = IntPtr.Zero;
             _compileHandler = null;
 
@@ -584,7 +590,10 @@ namespace RennoVex.Internal.Control
             _libraryManager.StashLoaded -= HandleStashLoaded;
 
             // Go to complete
-            _synchronizeProgramsCompleteInvoker(_ovalCompatibleDevice);
+            if (_synchronizeProgramsCompleteInvoker != null)
+            {
+                _synchronizeProgramsCompleteInvoker(_ovalCompatibleDevice);
+            }
         }
 
         /// <summary>
@@ -776,8 +785,14 @@ namespace RennoVex.Internal.Control
             _libraryManager.StashUpdated -= HandleStashUpdated;
 
             // Fire the stash changed event
-            _ovalStashHashChangedInvoker(_ovalCompatibleDevice, stashId, stashHash);
-            _synchronizeProgramsCompleteInvoker(_ovalCompatibleDevice);
+            if (_ovalStashHashChangedInvoker != null)
+            {
+                _ovalStashHashChangedInvoker(_ovalCompatibleDevice, stashId, stashHash);
+            }
+            if (_synchronizeProgramsCompleteInvoker != null)
+            {
+                _synchronizeProgramsCompleteInvoker(_ovalCompatibleDevice);
+            }
         }
 
         /// <summary>
@@ -795,6 +810,10 @@ namespace RennoVex.Internal.Control
                 DLog.Verbose("Native compiler needs to be destroyed");
                 DestroyCompilerMethodInfo.Invoke(null, new object[] { _nativeCompiler });
                 _nativeCompiler = IntPtr.Zero;
+
+                // Free the handle the destroyed compiler called back with
+                GCDictionary.Remove(_compilerCallbackObject);
+                System.Runtime.InteropServices.GCHandle.FromIntPtr(_compilerCallbackObject).Free();
             }
 
             // Create the new compiler
@@ -810,6 +829,7 @@ namespace RennoVex.Internal.Control
             var gcH = System.Runtime.InteropServices.GCHandle.Alloc(this);
             IntPtr ptr = System.Runtime.InteropServices.GCHandle.ToIntPtr(gcH);
             GCDictionary[ptr] = this;
+            _compilerCallbackObject = ptr;
 
             // Register the callback
             RegisterCompileResultCallbackMethodInfo.Invoke(null, new object[] { _nativeCompiler, d, ptr });
@@ -853,6 +873,11 @@ namespace RennoVex.Internal.Control
         /// The native compiler. Object returned from the constructor that must be passed to future calls.
         /// </summary>
         private IntPtr _nativeCompiler = IntPtr.Zero;
+
+        /// <summary>
+        /// The GC handle to this instance that the native compiler calls back with.
+        /// </summary>
+        private IntPtr _compilerCallbackObject = IntPtr.Zero;
 
         /// <summary>
         /// Delegate used for marshaling into C++ as an event callback when we're compiling.

@@ -154,7 +154,7 @@ namespace RennoVex.Internal.Control
         public void Abort()
         {
             DLog.Warn("Aborting page sync");
-            _aborting = true;
+            _aborting = _syncing;
         }
 
         /// <summary>

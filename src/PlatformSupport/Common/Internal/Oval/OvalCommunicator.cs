@@ -71,7 +71,10 @@ namespace RennoVex.Internal.Oval
             {
                 if (_programBatches.Count == 0)
                 {
-                    _ovalCommunicatorQueueFinishedInvoker();
+                    if (_ovalCommunicatorQueueFinishedInvoker != null)
+                    {
+                        _ovalCommunicatorQueueFinishedInvoker();
+                    }
                     _sending = false;
                     return;
                 }

@@ -66,6 +66,9 @@ namespace RennoVex.Internal.Oval
         {
             _stashLoadedInvoker  = null;
             _stashUpdatedInvoker = null;
+
+            _robot.ReceivedAsyncMessage -= HandleReceivedAsyncMessage;
+            _robot.OvalControl.OvalQueueEmptied -= OvalControl_OvalQueueEmptied;
         }
 
         //---------------------------------------------------------------------
@@ -148,6 +151,7 @@ namespace RennoVex.Internal.Oval
             {
                 Updating = false;
                 _robot.ReceivedAsyncMessage -= HandleReceivedAsyncMessage;
+                _robot.OvalControl.OvalQueueEmptied -= OvalControl_OvalQueueEmptied;
             }
         }
 
@@ -183,11 +187,11 @@ namespace RennoVex.Internal.Oval
 
             if (ovalMessage != null)
             {
-                _robot.ReceivedAsyncMessage -= HandleReceivedAsyncMessage;
-
                 var someOvalMessage = ovalMessage;
                 if (IsLibraryOperationCompleteNotification(someOvalMessage.Values))
                 {
+                    _robot.ReceivedAsyncMessage -= HandleReceivedAsyncMessage;
+
                     int stashId = (int)someOvalMessage.Values[0];
                     var op = (OvalLibraryOperation)(int)someOvalMessage.Values[1];
                     switch (op)
@@ -196,12 +200,18 @@ namespace RennoVex.Internal.Oval
                         GetStashHash(stashId, (uint hash) =>
                         {
                             Updating = false;
-                            _stashUpdatedInvoker(stashId, hash);
+                            if (_stashUpdatedInvoker != null)
+                            {
+                                _stashUpdatedInvoker(stashId, hash);
+                            }
                         });
                         break;
 
                     case OvalLibraryOperation.Load:
-                        _stashLoadedInvoker(stashId);
+                        if (_stashLoadedInvoker != null)
+                        {
+                            _stashLoadedInvoker(stashId);
+                        }
                         break;
                     }
                 }

@@ -247,6 +247,11 @@ namespace RennoVex.Internal.Control
                     _programState = OrbBasicProgramState.ProgramJustErased;
                     ProceedToNextStep();
                 }
+                else
+                {
+                    DLog.Error("OrbBASIC program storage failed to erase: " + response.Code);
+                    _nextSteps.Clear();
+                }
             }
             else if (response is AppendFragmentResponse)
             {
@@ -263,6 +268,13 @@ namespace RennoVex.Internal.Control
                     {
                         SendNextChunk();
                     }
+                }
+                else
+                {
+                    // The robot refused a fragment: the load is over and its pending steps are dropped
+                    DLog.Error("OrbBASIC program failed to load: " + response.Code);
+                    _programState = OrbBasicProgramState.ProgramNotLoaded;
+                    _nextSteps.Clear();
                 }
             }
 
