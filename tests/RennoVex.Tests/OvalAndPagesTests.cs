@@ -447,49 +447,5 @@ namespace RennoVex.Tests
         {
             return command.CommandId.ToString("X2") + ":" + BitConverter.ToString(command.Data).Replace("-", "");
         }
-
-        // runs the action while the robots' answers are held back instead of reaching the SDK, and gives them
-        private static List<IBridgeUpdate> Hold(Action action)
-        {
-            var holder = new HoldingBridge();
-            BridgeBase.Instance.SetHighLevelBridge(holder);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                BridgeBase.Instance.SetHighLevelBridge(SytavanBridgeBehaviour.Instance);
-            }
-            return holder.Held;
-        }
-
-        // hands the held updates of the given kind on, as the radio would have, and runs a frame
-        private static void Release(List<IBridgeUpdate> held, string kind)
-        {
-            foreach (IBridgeUpdate update in held.ToArray())
-            {
-                if (update.GetType().Name == kind)
-                {
-                    held.Remove(update);
-                    BridgeBase.Instance.Dispatch(update);
-                }
-            }
-            Frames(1);
-        }
-
-        private sealed class HoldingBridge : IHighLevelBridge
-        {
-            public readonly List<IBridgeUpdate> Held = new List<IBridgeUpdate>();
-
-            public event ApplicationBackgroundStateChangedDelegate ApplicationBackgroundStateChanged { add { } remove { } }
-
-            public void ReceiveBridgeUpdate(IBridgeUpdate update)
-            {
-                Held.Add(update);
-            }
-
-            public void AssumeControl() { }
-        }
     }
 }

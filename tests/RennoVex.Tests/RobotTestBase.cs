@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using RennoVex.Internal;
+using RennoVex.Internal.Bridge;
 using RennoVex.Platform;
 using UnityEngine;
 using Xunit;
@@ -83,6 +84,50 @@ namespace RennoVex.Tests
                 Thread.Sleep(1);
             }
             return true;
+        }
+
+        // runs the action while the robots' answers are held back instead of reaching the SDK, and gives them
+        protected static List<IBridgeUpdate> Hold(Action action)
+        {
+            var holder = new HoldingBridge();
+            BridgeBase.Instance.SetHighLevelBridge(holder);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                BridgeBase.Instance.SetHighLevelBridge(SytavanBridgeBehaviour.Instance);
+            }
+            return holder.Held;
+        }
+
+        // hands the held updates of the given kind on, as the radio would have, and runs a frame
+        protected static void Release(List<IBridgeUpdate> held, string kind)
+        {
+            foreach (IBridgeUpdate update in held.ToArray())
+            {
+                if (update.GetType().Name == kind)
+                {
+                    held.Remove(update);
+                    BridgeBase.Instance.Dispatch(update);
+                }
+            }
+            Frames(1);
+        }
+
+        protected sealed class HoldingBridge : IHighLevelBridge
+        {
+            public readonly List<IBridgeUpdate> Held = new List<IBridgeUpdate>();
+
+            public event ApplicationBackgroundStateChangedDelegate ApplicationBackgroundStateChanged { add { } remove { } }
+
+            public void ReceiveBridgeUpdate(IBridgeUpdate update)
+            {
+                Held.Add(update);
+            }
+
+            public void AssumeControl() { }
         }
 
         public virtual void Dispose()

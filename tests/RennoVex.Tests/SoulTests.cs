@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using System.Runtime.CompilerServices;
+using RennoVex.Internal;
+using RennoVex.Internal.Bridge;
 using RennoVex.Internal.Control;
 using RennoVex.Internal.SytavanSoul;
 using RennoVex.Platform;
+using RennoVex.Responses;
 using RennoVex.Stubs;
 using RennoVex.Utils;
 using Xunit;
@@ -126,11 +130,12 @@ namespace RennoVex.Tests
             soul.BuyConsumable(heal, 2); // a heal costs 10 cores
             Assert.True(FramesUntil(delegate { return totals.Count == 2; }));
             Assert.Equal(5u, totals[1]);
+            Assert.Equal(new ushort[] { 2 }, used);
             Assert.Equal(2, soul.GetConsumable(SoulConsumable.ConsumableType.Heal).AvailableCount);
 
             List<ReceivedCommand> saved = SoulCommands(name, 0x52, delegate { soul.UseConsumable(heal); });
-            Assert.True(FramesUntil(delegate { return used.Count == 1; }));
-            Assert.Equal(1, used[0]);
+            Assert.True(FramesUntil(delegate { return used.Count == 2; }));
+            Assert.Equal(1, used[1]);
             Assert.Equal(5u, soul.Cores);
             // the consumable's macro is saved under its macro id
             Assert.Equal(heal.MacroId, saved[0].Data[0]);
@@ -325,6 +330,73 @@ namespace RennoVex.Tests
             UnityEngine.EngineLoop.RunFrame(60f);
 
             Assert.Equal(new[] { XpPerMinute / 100f }, experience);
+        }
+
+        [Fact]
+        public void SoulIsSavedToTheWebEveryFiveMinutesAlsoAfterTheAppResumes()
+        {
+            StartSoulWebService();
+            ISoulControl soul = ConnectWithResetSoul(SprkPlus);
+            soul.Cores = 61;
+            Assert.True(FramesUntil(delegate { return soul.Cores == 61; }));
+            UnityEngine.EngineLoop.SendApplicationPause(true);
+            UnityEngine.EngineLoop.SendApplicationPause(false);
+
+            UnityEngine.EngineLoop.RunFrame(300f);
+
+            Assert.Equal(61u, BitUtils.ToUInt32(PatchWebSoul(SprkPlus, delegate { }), 8, false));
+        }
+
+        [Fact]
+        public void SoulControlOfADisconnectedRobotIsLetGo()
+        {
+            WeakReference disposed = ConnectAndDisconnect(SprkPlus);
+            ConnectOnline(SprkPlus);
+
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+
+            Assert.False(disposed.IsAlive);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static WeakReference ConnectAndDisconnect(string name)
+        {
+            IRobot robot = ConnectOnline(name);
+            var soul = new WeakReference(((ISoulControlManager)robot).SoulControl);
+            robot.Disconnect();
+            Assert.True(FramesUntil(delegate { return !robot.IsConnected; }));
+            return soul;
+        }
+
+        [Fact]
+        public void SoulSetupAbortedWhileTheSoulIsReadLeavesTheRobotsSoulControlAlone()
+        {
+            Provider.StartDiscovery(DiscoveryProtocol.All);
+            Provider.ConnectToRobotWithName(S3);
+            IRobot robot = Find(S3);
+            ISoulControl before = ((ISoulControlManager)robot).SoulControl;
+            var log = SimulatedRobot.Get(S3).Commands;
+            var holder = new HoldingBridge();
+            // the seed's answer reaches the SDK, the soul read it asks for is held back while the robot drops
+            ReceivedResponseHandler seedAsked = delegate (IRobot r, DeviceResponse response)
+            {
+                if (response is GetVersioningResponse && log[log.Count - 1].CommandId == 0x4E)
+                {
+                    BridgeBase.Instance.SetHighLevelBridge(holder);
+                }
+            };
+            robot.ReceivedResponse += seedAsked;
+            Assert.True(FramesUntil(delegate { return holder.Held.Count > 0; }));
+            robot.ReceivedResponse -= seedAsked;
+            BridgeBase.Instance.SetHighLevelBridge(SytavanBridgeBehaviour.Instance);
+            robot.Disconnect();
+            Assert.True(FramesUntil(delegate { return !robot.IsConnected; }));
+
+            Assert.Null(Record.Exception(delegate { Release(holder.Held, "AsyncUpdate"); }));
+            Assert.Same(before, ((ISoulControlManager)robot).SoulControl);
+            Assert.NotSame(before, ((ISoulControlManager)ConnectOnline(S3)).SoulControl);
         }
 
         // --- the rules' error paths ---

@@ -90,6 +90,7 @@ namespace RennoVex.Internal.SytavanSoul.Persistence
 		protected override void DisposeInternal(bool disposing)
 		{
 			_robot.ReceivedAsyncMessage -= Robot_ReceivedAsyncMessage;
+			_robot.ReceivedAsyncMessage -= Robot_ReceivedResponse_SoulReadNotification;
 		}
 
 		#endregion
@@ -100,8 +101,16 @@ namespace RennoVex.Internal.SytavanSoul.Persistence
 		{
 			_robot.SendCommand(new ByteCommand(SeedDci), delegate(IRobot robot, DeviceResponse response)
 				{
-					//store off the password
-					_soulPassword = ((GetSeedResponse)response).Password;
+					//store off the password, unless the robot refused to give it
+					GetSeedResponse seedResponse = response as GetSeedResponse;
+					if (seedResponse != null && seedResponse.IsOk)
+					{
+						_soulPassword = seedResponse.Password;
+					}
+					else
+					{
+						DLog.Error("Could not get the soul password: " + response.Code);
+					}
 					NotifyInitialized();
 				});
 		}

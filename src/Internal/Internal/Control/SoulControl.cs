@@ -171,6 +171,8 @@ namespace RennoVex.Internal.Control
             _soulWebReader.Dispose();
             _soulWebWriter.Dispose();
 
+            LazySingletonBehaviour<SytavanBridgeBehaviour>.Instance.ApplicationBackgroundStateChanged -= SytavanBridgeBehaviour_ApplicationBackgroundStateChanged;
+
             // Allow the timer to be destroyed.
             if (_saveSoulToWebTimer != null) _saveSoulToWebTimer.Destroy();
 
@@ -670,6 +672,7 @@ namespace RennoVex.Internal.Control
             var consumable = GetConsumable(updatedType);
             consumable.AvailableCount = available;
             Soul.Cores = coresRemaining;
+            NotifyConsumableUpdated(updatedType, available);
         }
 
         private void SoulPersistenceManager_SoulConsumableUsed(SoulConsumable.ConsumableType updatedType, ushort available)
@@ -701,6 +704,7 @@ namespace RennoVex.Internal.Control
 
         private void SoulPersistenceManager_SoulBoostStopped()
         {
+            Boosting = false;
             if (_boostEndedInvoker != null) _boostEndedInvoker(_robot);
         }
 
@@ -732,8 +736,8 @@ namespace RennoVex.Internal.Control
         {
             //This callback is for all writes to persistence, so this must be removed right away.
             _soulPersistenceManager.SoulWrittenToPersistence -= SoulPersistenceManagerSoulWrittenToPersistence_Reincarnate;
-            //Just inform the outside that we completed.
-            NotifyReincarnateComplete(true);
+            //Just inform the outside whether we completed.
+            NotifyReincarnateComplete(success);
         }
         #endregion
 
@@ -748,7 +752,8 @@ namespace RennoVex.Internal.Control
         #region Persistence callbacks for soul reset event
         private void SoulPersistenceManager_SoulReset(bool success)
         {
-            Soul = Soul.DefaultS2Soul;
+            if (success)
+                Soul = Soul.DefaultS2Soul;
             _soulPersistenceManager.SoulReset -= SoulPersistenceManager_SoulReset;    //let's unsubscribe, this is a one-time thing.
 
             if (_persistentSoulResetInvoker != null) _persistentSoulResetInvoker(_robot);
@@ -791,7 +796,11 @@ namespace RennoVex.Internal.Control
 
         private void SytavanBridgeBehaviour_ApplicationBackgroundStateChanged(bool backgrounded)
         {
-            if (!backgrounded) return;
+            if (!backgrounded)
+            {
+                _saveSoulToWebTimer.StartTimer();
+                return;
+            }
 
             _saveSoulToWebTimer.StopTimer();
         }

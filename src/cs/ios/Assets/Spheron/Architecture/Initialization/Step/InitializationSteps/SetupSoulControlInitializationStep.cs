@@ -54,6 +54,21 @@ namespace RennoVex.Internal.Initialization.Step
 		
 		}
 
+		public override void Abort()
+		{
+			//an aborted step no longer follows the initialization in progress
+			if (_soulPersistenceManagerInProgress != null)
+			{
+				_soulPersistenceManagerInProgress.Initialized -= SoulPersistentManagerInProgress_Initialized;
+			}
+			if (_soulControlInProgress != null)
+			{
+				_soulControlInProgress.Initialized -= SoulControlInProgress_SoulControlInitialized;
+			}
+
+			base.Abort();
+		}
+
 		private void SoulPersistentManagerInProgress_Initialized()
 		{
 			DLog.Verbose("Pers Manager Initialized");
