@@ -260,18 +260,21 @@ namespace RennoVex.Tests
         public void RobotWithoutMainApp_ComesOnlineWithMainAppCorrupt_AndWithoutTheInitializationSteps()
         {
             SimulatedRobot simulated = SimulatedRobot.Get("MockRobot");
-            Provider.StartDiscovery(DiscoveryProtocol.All);
-            var robot = (RobotBase)Find("MockRobot");
+            var robot = (RobotBase)ConnectOnline("MockRobot");
+            robot.Disconnect();
+            Assert.True(FramesUntil(delegate { return robot.State == RobotState.Disconnected; }));
             int steps = 0;
             RobotBase.InitializationStatusUpdatedDelegate count = delegate { steps++; };
             robot.InitializationStatusUpdated += count;
             simulated.MainAppVersion = 0;
             try
             {
-                ConnectOnline("MockRobot");
+                var sent = CommandsSent("MockRobot", delegate { ConnectOnline("MockRobot"); });
 
                 Assert.True(robot.MainAppCorrupt);
                 Assert.Equal(0, steps);
+                // a reconnect answers the versioning once: power notifications are asked for once
+                Assert.Single(sent.FindAll(delegate(ReceivedCommand c) { return c.DeviceId == 0x00 && c.CommandId == 0x21; }));
             }
             finally
             {

@@ -211,17 +211,23 @@ namespace RennoVex.Tests
         }
 
         [Theory]
-        [InlineData(false, "Attempted to send message [C8:00] with no BKVS connection")]
-        [InlineData(true, "Other end has no robot connected")]
-        public void TakeControlOfOllieFails(bool linked, string message)
+        [InlineData(false, "Attempted to send message [C8:00] with no BKVS connection", true)]
+        [InlineData(true, "Other end has no robot connected", true)]
+        [InlineData(false, null, false)]
+        [InlineData(true, null, false)]
+        public void TakeControlOfOllieFails(bool linked, string message, bool listening)
         {
+            if (!listening)
+            {
+                OllieShareManager.Instance.TakeControlOfOllieFailed -= HandleFailed;
+            }
             if (linked)
             {
                 Link();
             }
             OllieShareManager.Instance.TakeControlOfOllie();
             Frames(3);
-            Assert.Equal(new[] { message }, _failures);
+            Assert.Equal(listening ? new[] { message } : new string[0], _failures);
             Assert.Null(_gained);
         }
     }

@@ -279,6 +279,7 @@ namespace RennoVex
 
         internal void Initialize()
         {
+            ReceivedResponse -= HandleReceivedResponse;
             ReceivedResponse += HandleReceivedResponse;
 
             SendCommand(new ByteCommand(GetVersioningDci));

@@ -72,7 +72,10 @@ namespace RennoVex.ByteKeyValueShare.OllieShare
                     }
                     else if (ByteArraysAreEqual(value, NoConnectedRobotResponseData))
                     {
-                        _takeControlOfOllieFailedInvoker("Other end has no robot connected");
+                        if (_takeControlOfOllieFailedInvoker != null)
+                        {
+                            _takeControlOfOllieFailedInvoker("Other end has no robot connected");
+                        }
                     }
                     else
                     {
@@ -101,15 +104,19 @@ namespace RennoVex.ByteKeyValueShare.OllieShare
                     {
                         DLog.Verbose("Received command success for disconnection, attempting to connect");
 
+                        RobotProvider.Instance.RobotChangedState -= HandleRobotChangedState;
                         RobotProvider.Instance.RobotChangedState += HandleRobotChangedState;
                         RobotProvider.Instance.StartDiscovery(DiscoveryProtocol.LE);
                         RobotProvider.Instance.ConnectToRobotWithName(_connectingRobotName);
                     }
                     else if (ByteArraysAreEqual(value, NoConnectedRobotResponseData))
                     {
-                        _takeControlOfOllieFailedInvoker("No connected ollie");
+                        if (_takeControlOfOllieFailedInvoker != null)
+                        {
+                            _takeControlOfOllieFailedInvoker("No connected ollie");
+                        }
                     }
-                    else
+                    else if (_takeControlOfOllieFailedInvoker != null)
                     {
                         _takeControlOfOllieFailedInvoker(string.Format("Unknown response for disconnect robot key: [{0}:{1}]", key.ToString("X2"), BitConverter.ToString(value)));
                     }
@@ -141,7 +148,10 @@ namespace RennoVex.ByteKeyValueShare.OllieShare
                     _messageHandler.NativeSendMessage((byte)key, value, LeDeviceRole.Central);
                     break;
                 case LeDeviceRole.Unknown:
-                    _takeControlOfOllieFailedInvoker(string.Format("Attempted to send message [{0}:{1}] with no BKVS connection", ((byte)key).ToString("X2"), BitConverter.ToString(value)));
+                    if (_takeControlOfOllieFailedInvoker != null)
+                    {
+                        _takeControlOfOllieFailedInvoker(string.Format("Attempted to send message [{0}:{1}] with no BKVS connection", ((byte)key).ToString("X2"), BitConverter.ToString(value)));
+                    }
                     break;
             }
 
