@@ -72,10 +72,7 @@ namespace RennoVex.ByteKeyValueShare.OllieShare
                     }
                     else if (ByteArraysAreEqual(value, NoConnectedRobotResponseData))
                     {
-                        if (_takeControlOfOllieFailedInvoker != null)
-                        {
-                            _takeControlOfOllieFailedInvoker("Other end has no robot connected");
-                        }
+                        NotifyTakeControlOfOllieFailed("Other end has no robot connected");
                     }
                     else
                     {
@@ -111,14 +108,11 @@ namespace RennoVex.ByteKeyValueShare.OllieShare
                     }
                     else if (ByteArraysAreEqual(value, NoConnectedRobotResponseData))
                     {
-                        if (_takeControlOfOllieFailedInvoker != null)
-                        {
-                            _takeControlOfOllieFailedInvoker("No connected ollie");
-                        }
+                        NotifyTakeControlOfOllieFailed("No connected ollie");
                     }
-                    else if (_takeControlOfOllieFailedInvoker != null)
+                    else
                     {
-                        _takeControlOfOllieFailedInvoker(string.Format("Unknown response for disconnect robot key: [{0}:{1}]", key.ToString("X2"), BitConverter.ToString(value)));
+                        NotifyTakeControlOfOllieFailed(string.Format("Unknown response for disconnect robot key: [{0}:{1}]", key.ToString("X2"), BitConverter.ToString(value)));
                     }
                     break;
             }
@@ -148,13 +142,18 @@ namespace RennoVex.ByteKeyValueShare.OllieShare
                     _messageHandler.NativeSendMessage((byte)key, value, LeDeviceRole.Central);
                     break;
                 case LeDeviceRole.Unknown:
-                    if (_takeControlOfOllieFailedInvoker != null)
-                    {
-                        _takeControlOfOllieFailedInvoker(string.Format("Attempted to send message [{0}:{1}] with no BKVS connection", ((byte)key).ToString("X2"), BitConverter.ToString(value)));
-                    }
+                    NotifyTakeControlOfOllieFailed(string.Format("Attempted to send message [{0}:{1}] with no BKVS connection", ((byte)key).ToString("X2"), BitConverter.ToString(value)));
                     break;
             }
 
+        }
+
+        void NotifyTakeControlOfOllieFailed(string message)
+        {
+            if (_takeControlOfOllieFailedInvoker != null)
+            {
+                _takeControlOfOllieFailedInvoker(message);
+            }
         }
 
         void HandleRobotChangedState(IRobot robot, RobotState previousState, RobotState newState)
