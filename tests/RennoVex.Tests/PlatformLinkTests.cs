@@ -246,7 +246,7 @@ namespace RennoVex.Tests
         }
 
         [Fact]
-        public void PauseStopsDiscoveryAndSoulSaveTimerAndRaisesBackgroundStateChanged()
+        public void PauseStopsDiscoveryAndSoulSaveTimerAndRaisesBackgroundStateChanged_ResumeStartsTheTimerAgain()
         {
             string rootUrl = Environment.GetEnvironmentVariable(SoulWebUrlVariable);
             var before = new SoulWebService();
@@ -269,6 +269,10 @@ namespace RennoVex.Tests
                 Assert.Equal(new[] { true }, seen);
                 Assert.False(((EditorRobotProvider)Provider).IsDiscovering);
                 Assert.Equal(HttpStatusCode.NotFound, GetSoulStatus(after, "Sytavan-S2"));
+
+                EngineLoop.SendApplicationPause(false);
+                EngineLoop.RunFrame(SaveSoulToWebSeconds);
+                Assert.Equal(HttpStatusCode.OK, GetSoulStatus(after, "Sytavan-S2"));
             }
             finally
             {

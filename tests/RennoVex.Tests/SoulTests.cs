@@ -333,21 +333,6 @@ namespace RennoVex.Tests
         }
 
         [Fact]
-        public void SoulIsSavedToTheWebEveryFiveMinutesAlsoAfterTheAppResumes()
-        {
-            StartSoulWebService();
-            ISoulControl soul = ConnectWithResetSoul(SprkPlus);
-            soul.Cores = 61;
-            Assert.True(FramesUntil(delegate { return soul.Cores == 61; }));
-            UnityEngine.EngineLoop.SendApplicationPause(true);
-            UnityEngine.EngineLoop.SendApplicationPause(false);
-
-            UnityEngine.EngineLoop.RunFrame(300f);
-
-            Assert.Equal(61u, BitUtils.ToUInt32(PatchWebSoul(SprkPlus, delegate { }), 8, false));
-        }
-
-        [Fact]
         public void SoulControlOfADisconnectedRobotIsLetGo()
         {
             WeakReference disposed = ConnectAndDisconnect(SprkPlus);
