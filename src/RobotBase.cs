@@ -55,7 +55,7 @@ namespace RennoVex
             {
                 _color = value;
                 byte[] data = { (byte)(_color.r * 255f), (byte)(_color.g * 255f), (byte)(_color.b * 255f), 0 };
-                var command = new ByteCommand(0x02, 0x20, data) {RequestsResponse = false};
+                var command = new ByteCommand(DeviceId.Sytavan, SytavanCommandId.RgbLedOutput, data) {RequestsResponse = false};
                 SendCommand(command);
             }
         }
@@ -69,7 +69,7 @@ namespace RennoVex
             set
             {
                 var data = Encoding.UTF8.GetBytes(value);
-                var command = new ByteCommand(0x00, 0x10, data);
+                var command = new ByteCommand(DeviceId.Core, CoreCommandId.SetBluetoothName, data);
                 command.RequestsResponse = false;
                 SendCommand(command);
                 _name = value;
@@ -182,7 +182,7 @@ namespace RennoVex
 
         public void Sleep()
         {
-            var command = new ByteCommand(0x00, 0x22, new byte[5]);
+            var command = new ByteCommand(DeviceId.Core, CoreCommandId.GoToSleep, new byte[5]);
             SendCommand(command);
         }
 
@@ -222,7 +222,7 @@ namespace RennoVex
         public void SetBackLED( float intensity )
         {
             var value = (byte) (intensity * 255f);
-            var command = new ByteCommand(0x02, 0x21, new byte[] { value });
+            var command = new ByteCommand(DeviceId.Sytavan, SytavanCommandId.BackLedOutput, new byte[] { value });
             command.RequestsResponse = false;
             SendCommand(command);
         }
@@ -257,10 +257,10 @@ namespace RennoVex
 
         internal void ReceiveAsyncMessage( byte deviceId, byte commandId, byte[] data )
         {
-            var response = AsyncMessageFactory.MakeAsyncMessage(deviceId, commandId, data);
+            var message = AsyncMessageFactory.MakeAsyncMessage(deviceId, commandId, data);
 
             if (_receivedAsyncInvoker != null) {
-                _receivedAsyncInvoker(this, response);
+                _receivedAsyncInvoker(this, message);
             }
         }
 
@@ -372,8 +372,8 @@ namespace RennoVex
         private ReceivedAsyncMessageHandler _receivedAsyncInvoker;
         private IList<CompetionHandlerData> _completionHandlerDatas = new List<CompetionHandlerData>();
 
-        private static readonly DeviceCommandId SleepDci = new DeviceCommandId(0x00, 0x22);
-        private static readonly DeviceCommandId GetVersioningDci = new DeviceCommandId(0x00, 0x02);
+        private static readonly DeviceCommandId SleepDci = new DeviceCommandId(DeviceId.Core, CoreCommandId.GoToSleep);
+        private static readonly DeviceCommandId GetVersioningDci = new DeviceCommandId(DeviceId.Core, CoreCommandId.Versioning);
         private static readonly Dictionary<NativeNotification, RobotState> NotificationToStateTranslation = new Dictionary<NativeNotification, RobotState>
         {
             {NativeNotification.Connecting, RobotState.Connecting},

@@ -34,8 +34,8 @@ namespace RennoVex
         /// <param name="stabilization">Enables or disables stabilization</param>
         public void SetStabilization(bool stabilization)
         {
-            ByteCommand command = new ByteCommand(0x02,
-                0x02,
+            ByteCommand command = new ByteCommand(DeviceId.Sytavan,
+                SytavanCommandId.Stabilization,
                 new byte[] { (byte)(stabilization ? 0x1 : 0x0) });
             SendCommand(command);
         }

@@ -40,7 +40,7 @@ namespace RennoVex
 
         public bool IsS3
         {
-            get { return ConfigurationControl.Version.ModelNumber == (byte)3; }
+            get { return ConfigurationControl.Version.ModelNumber == 3; }
         }
 
         public bool HasFirmwareSoul
@@ -101,8 +101,8 @@ namespace RennoVex
         /// </summary>
         public void SetStabilization(bool stabilization)
         {
-            ByteCommand command = new ByteCommand(0x02,
-                0x02,
+            ByteCommand command = new ByteCommand(DeviceId.Sytavan,
+                SytavanCommandId.Stabilization,
                 new byte[] { (byte)(stabilization ? 0x1 : 0x0) });
             SendCommand(command);
         }

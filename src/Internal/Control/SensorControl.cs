@@ -30,9 +30,7 @@ namespace RennoVex.Internal.Control
 		{
 			_robot = robot;
 
-			ResponseFactory.RegisterResponseType(
-				new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetTemperature).DeviceId,
-				new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetTemperature).CommandId, typeof (GetTemperatureResponse));
+			ResponseFactory.RegisterResponseType(DeviceId.Sytavan, SytavanCommandId.GetTemperature, typeof (GetTemperatureResponse));
 			AsyncMessageFactory.RegisterAsyncMessageType(AsyncMessage.AsyncId.SensorDataStreaming, typeof (SensorUpdateMessage));
 			AsyncMessageFactory.RegisterAsyncMessageType(AsyncMessage.AsyncId.GyroAxisLimitExceeded, typeof (GyroLimitExceededMessage));
 
@@ -150,27 +148,27 @@ namespace RennoVex.Internal.Control
 
 			if (_accelerometerUpdatedInvoker != null)
 			{
-				ret |= 0xE000;
+				ret |= (ulong) DataStreaming.Accelerometer;
 			}
 			if (_attitudeUpdatedInvoker != null)
 			{
-				ret |= 0x70000;
+				ret |= (ulong) DataStreaming.Attitude;
 			}
 			if (_gyrometerUpdatedInvoker != null)
 			{
-				ret |= 0x1C00;
+				ret |= (ulong) DataStreaming.Gyrometer;
 			}
 			if (_locationUpdatedInvoker != null)
 			{
-				ret |= 0x0C00000000000000;
+				ret |= (ulong) DataStreaming.Location;
 			}
 			if (_quaternionUpdatedInvoker != null)
 			{
-				ret |= 0xF000000000000000;
+				ret |= (ulong) DataStreaming.Quat;
 			}
 			if (_velocityUpdatedInvoker != null)
 			{
-				ret |= 0x0180000000000000;
+				ret |= (ulong) DataStreaming.Velocity;
 			}
 
 			return ret;
