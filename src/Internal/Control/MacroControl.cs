@@ -13,14 +13,14 @@ namespace RennoVex.Internal.Control
 
         public delegate void ReadyToExecuteDelegate();
 
-        private readonly DeviceCommandId _chunkingMacroCommand = new DeviceCommandId(2, 88);
+        private readonly DeviceCommandId _chunkingMacroCommand = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.SaveTemporaryMacroChunk);
         private readonly IRobot _robot;
 
-        private readonly DeviceCommandId _getMacroStatusCommandId = new DeviceCommandId(2, 86);
+        private readonly DeviceCommandId _getMacroStatusCommandId = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetMacroStatus);
 
-        private readonly DeviceCommandId _reinitMacroExecCmd = new DeviceCommandId(2, 84);
+        private readonly DeviceCommandId _reinitMacroExecCmd = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.InitMacroExecutive);
 
-        private readonly DeviceCommandId _setMacroParameterCommandId = new DeviceCommandId(2, 87);
+        private readonly DeviceCommandId _setMacroParameterCommandId = new DeviceCommandId(DeviceId.Sytavan, 87);
 
         private MacroStatusReceivedDelegate _macroStatusReceivedInvoker;
 
@@ -95,23 +95,23 @@ namespace RennoVex.Internal.Control
         /// <param name="flags"> The options to append to the macro header. </param>
         public void SaveMacro(List<byte> macro, byte id = 255, MacroFlags flags = MacroFlags.None)
         {
-            byte DID = 2;
+            byte DID = DeviceId.Sytavan;
             byte CID;
 
             if (id == 255)
             {
-                CID = 0x51; // Any Available ID
+                CID = SytavanCommandId.SaveTemporaryMacro; // Any Available ID
             }
             else
             {
-                CID = 0x52; // Target specific ID
+                CID = SytavanCommandId.SaveMacro; // Target specific ID
             }
 
             var data = MacroData(id, macro, flags);
 
             if (data.Count > 255)
             {
-                ByteCommand command = new ByteCommand(2, 0x55, new byte[0]);
+                ByteCommand command = new ByteCommand(DeviceId.Sytavan, SytavanCommandId.AbortMacro, new byte[0]);
                 _robot.SendCommand(command,
                                    (robot, response) =>
                                    {
@@ -161,18 +161,18 @@ namespace RennoVex.Internal.Control
 
         public void SetMacroParameterSystemDelay1(short value)
         {
-            var setBlockCommandBytes = new List<byte>();
-            setBlockCommandBytes.Add(0);
+            var setDelayCommandBytes = new List<byte>();
+            setDelayCommandBytes.Add(0);
 
             var secondByte = (byte)((value & 0xFF00) >> 8);
             var firstByte = (byte)(value & 0x00FF);
-            setBlockCommandBytes.Add(secondByte);
-            setBlockCommandBytes.Add(firstByte);
+            setDelayCommandBytes.Add(secondByte);
+            setDelayCommandBytes.Add(firstByte);
 
-            var setBlockCommand = new ByteCommand(_setMacroParameterCommandId, setBlockCommandBytes.ToArray());
-            setBlockCommand.RequestsResponse = false;
+            var setDelayCommand = new ByteCommand(_setMacroParameterCommandId, setDelayCommandBytes.ToArray());
+            setDelayCommand.RequestsResponse = false;
 
-            _robot.SendCommand(setBlockCommand);
+            _robot.SendCommand(setDelayCommand);
         }
 
         public void SetMacroParameterSystemDelay2(short value)
@@ -236,10 +236,10 @@ namespace RennoVex.Internal.Control
             setLoopCountCommandBytes.Add(secondByte);
             setLoopCountCommandBytes.Add(firstByte);
 
-            var setSpeedCommand = new ByteCommand(_setMacroParameterCommandId,
+            var setLoopCountCommand = new ByteCommand(_setMacroParameterCommandId,
                                                   setLoopCountCommandBytes.ToArray());
 
-            _robot.SendCommand(setSpeedCommand);
+            _robot.SendCommand(setLoopCountCommand);
         }
 
         public void GetMacroStatus()
@@ -274,7 +274,7 @@ namespace RennoVex.Internal.Control
         /// <param name = "id" > The id of the macro to execute. It is recommended to use the InvalidId flag to automacially execute the lowest valid macro when possible.</param>
         public void ExecuteMacro(byte id = 255)
         {
-            var command = new ByteCommand(2, 0x50, new[] {id});
+            var command = new ByteCommand(DeviceId.Sytavan, SytavanCommandId.RunMacro, new[] {id});
 
             _robot.SendCommand(command);
         }
@@ -284,7 +284,7 @@ namespace RennoVex.Internal.Control
         /// </summary>
         public void AbortMacro()
         {
-            var command = new ByteCommand(2, 0x55, new byte[0]);
+            var command = new ByteCommand(DeviceId.Sytavan, SytavanCommandId.AbortMacro, new byte[0]);
             _robot.SendCommand(command);
         }
 

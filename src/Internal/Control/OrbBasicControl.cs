@@ -25,15 +25,15 @@ namespace RennoVex.Internal.Control
             Run
         }
 
-        private readonly DeviceCommandId _eraseStorageCommandId = new DeviceCommandId(2, 0x60);
-        private readonly DeviceCommandId AbortProgramCommandId = new DeviceCommandId(2, 0x63);
-        private readonly DeviceCommandId AppendFragmentCommandId = new DeviceCommandId(2, 0x61);
-        private readonly DeviceCommandId CommitRamProgramToFlashCommandId = new DeviceCommandId(2, 0x65);
-        private readonly DeviceCommandId ExecuteProgramCommandId = new DeviceCommandId(2, 0x62);
+        private readonly DeviceCommandId _eraseStorageCommandId = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.OrbBasicEraseStorage);
+        private readonly DeviceCommandId AbortProgramCommandId = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.OrbBasicAbortProgram);
+        private readonly DeviceCommandId AppendFragmentCommandId = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.OrbBasicAppendFragment);
+        private readonly DeviceCommandId CommitRamProgramToFlashCommandId = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.OrbBasicCommitRamProgramToFlash);
+        private readonly DeviceCommandId ExecuteProgramCommandId = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.OrbBasicExecuteProgram);
 
         private readonly Stack<OrbBasicProgramNextStep> _nextSteps;
         private readonly IRobot _robot;
-        private readonly DeviceCommandId SubmitInputCommandId = new DeviceCommandId(2, 0x64);
+        private readonly DeviceCommandId SubmitInputCommandId = new DeviceCommandId(DeviceId.Sytavan, 0x64);
         private int _currentChunk = 0;
         private OrbBasicProgram _nextProgram;
         private OrbBasicProgramState _programState;
@@ -278,9 +278,9 @@ namespace RennoVex.Internal.Control
                 }
             }
 
-            else if (response is ExecuteProgramResponse && (response as ExecuteProgramResponse).IsOk == false)
+            else if (response is ExecuteProgramResponse && response.IsOk == false)
             {
-                DLog.Error("OrbBASIC program failed to execute: " + (response as ExecuteProgramResponse).Code);
+                DLog.Error("OrbBASIC program failed to execute: " + response.Code);
             }
         }
     }

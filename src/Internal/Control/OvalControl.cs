@@ -52,7 +52,7 @@ namespace RennoVex.Internal.Control
         /// <summary>
         /// Gets the binding flags to use while using reflection to access bridge methods
         /// </summary>
-        private const BindingFlags BrideBindingFlags = BindingFlags.Public | BindingFlags.Static;
+        private const BindingFlags BridgeBindingFlags = BindingFlags.Public | BindingFlags.Static;
         #endregion
 
         #region Variables
@@ -119,53 +119,53 @@ namespace RennoVex.Internal.Control
         /// <summary>
         /// Method info for the method used to create new compilers.
         /// </summary>
-        private static readonly MethodInfo NewCompilerMethodInfo = OvalCompilerBridgeType.GetMethod(NewCompilerMethodIdentifier, BrideBindingFlags);
+        private static readonly MethodInfo NewCompilerMethodInfo = OvalCompilerBridgeType.GetMethod(NewCompilerMethodIdentifier, BridgeBindingFlags);
 
         /// <summary>
         /// Method info for the method used to destroy compilers.
         /// </summary>
-        private static readonly MethodInfo DestroyCompilerMethodInfo = OvalCompilerBridgeType.GetMethod(DestroyCompilerMethodIdentifier, BrideBindingFlags);
+        private static readonly MethodInfo DestroyCompilerMethodInfo = OvalCompilerBridgeType.GetMethod(DestroyCompilerMethodIdentifier, BridgeBindingFlags);
 
         /// <summary>
         /// Method info for the method to register compile results.
         /// </summary>
         private static readonly MethodInfo RegisterCompileResultCallbackMethodInfo =
-            OvalCompilerBridgeType.GetMethod(RegisterCompileResultCallbackMethodIdentifier, BrideBindingFlags);
+            OvalCompilerBridgeType.GetMethod(RegisterCompileResultCallbackMethodIdentifier, BridgeBindingFlags);
         /// <summary>
         /// Method info for the method to compile oval programs.
         /// </summary>
         private static readonly MethodInfo CompileMethodInfo =
-            OvalCompilerBridgeType.GetMethod(CompileMethodIdentifier, BrideBindingFlags);
+            OvalCompilerBridgeType.GetMethod(CompileMethodIdentifier, BridgeBindingFlags);
         /// <summary>
         /// Method info for the method that forces globals to be put at the front of the stream.
         /// </summary>
         private static readonly MethodInfo ForceGlobalAllocationMethodInfo =
-            OvalCompilerBridgeType.GetMethod(ForceGlobalAllocationMethodIdentifier, BrideBindingFlags);
+            OvalCompilerBridgeType.GetMethod(ForceGlobalAllocationMethodIdentifier, BridgeBindingFlags);
 
         /// <summary>
         /// DeviceCommandId for appending to a stream.
         /// </summary>
-        private static readonly DeviceCommandId AppendCompleteToStreamDci = new DeviceCommandId(0x02, 0x80);
+        private static readonly DeviceCommandId AppendCompleteToStreamDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.AppendOvalComplete);
 
         /// <summary>
         /// DeviceCommandId for appending fragments to the stream.
         /// </summary>
-        private static readonly DeviceCommandId AppendFragmentToStreamDci = new DeviceCommandId(0x02, 0x83);
+        private static readonly DeviceCommandId AppendFragmentToStreamDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.AppendOvalFragment);
 
         /// <summary>
         /// DeviceCommandId for getting a stash hash.
         /// </summary>
-        private static readonly DeviceCommandId GetOvalGetStashHashDci = new DeviceCommandId(0x02, 0x84);
+        private static readonly DeviceCommandId GetOvalGetStashHashDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetOvalStashHash);
 
         /// <summary>
         /// DeviceCommandId for resetting the ovm.
         /// </summary>
-        private static readonly DeviceCommandId ResetOvmCommandDci = new DeviceCommandId(0x02, 0x81);
+        private static readonly DeviceCommandId ResetOvmCommandDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.ResetOvm);
 
         /// <summary>
         /// DeviceCommandId for getting versioning information about the robot we're communicating with.
         /// </summary>
-        private static readonly DeviceCommandId GetVersioningDci = new DeviceCommandId(0x00, 0x02);
+        private static readonly DeviceCommandId GetVersioningDci = new DeviceCommandId(DeviceId.Core, CoreCommandId.Versioning);
         #endregion
 
         #region Properties
@@ -726,13 +726,10 @@ namespace RennoVex.Internal.Control
             var ovalMessage = message as OvalMessage;
             if (ovalMessage != null)
             {
-                // Oval message
-                var m = ovalMessage;
-
                 // Invoke the event
                 if (_ovalNotificationReceivedInvoker != null)
                 {
-                    _ovalNotificationReceivedInvoker(_ovalCompatibleDevice, m.Values);
+                    _ovalNotificationReceivedInvoker(_ovalCompatibleDevice, ovalMessage.Values);
                 }
             }
         }
@@ -822,7 +819,7 @@ namespace RennoVex.Internal.Control
             DLog.Verbose("Compiler made, invoking callback for register");
 
             // Grab the handle method on this class
-            MethodInfo m = GetType().GetMethod("HandleOvalCompileResult", BrideBindingFlags);
+            MethodInfo m = GetType().GetMethod("HandleOvalCompileResult", BridgeBindingFlags);
             Delegate d = Delegate.CreateDelegate(typeof(CompileResultCallback), m);
 
             // Create a GC handle to this instance and also add this object and the gchandle to our gc dictionary so that it doesn't go away

@@ -13,8 +13,8 @@ namespace RennoVex.Internal.Control
     internal class PersistentPageControl : AbstractFullyDisposable, IPersistentPageControl
     {
         // ReSharper disable InconsistentNaming
-        private readonly DeviceCommandId GetPersistentPageCrcDci = new DeviceCommandId(0x02, 0x91);
-        private readonly DeviceCommandId WritePersistentPageDci = new DeviceCommandId(0x02, 0x90);
+        private readonly DeviceCommandId GetPersistentPageCrcDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetPersistentPageCrc);
+        private readonly DeviceCommandId WritePersistentPageDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.WritePersistentPage);
         // ReSharper restore InconsistentNaming
         /// <summary>
         /// Min block id value.

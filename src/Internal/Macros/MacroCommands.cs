@@ -20,7 +20,7 @@ namespace RennoVex.Internal.Macros
         public MacroRoll2Command() { }
         
         public MacroRoll2Command(List<byte> data) {
-            m_speed       = (float)((double)data[1] / 255.0);
+            m_speed       = (float)(data[1] / 255.0);
             m_heading     = BitUtils.ToUInt16(data.ToArray(), 2, false);
             m_delay       = BitUtils.ToUInt16(data.ToArray(), 4, false);
         }
@@ -59,7 +59,7 @@ namespace RennoVex.Internal.Macros
         public MacroSetSpeedCommand() { }
         
         public MacroSetSpeedCommand(List<byte> data) {
-            m_speed   = (float)((double)data[1] / 255.0);
+            m_speed   = (float)(data[1] / 255.0);
             m_delay   = data[2];
         }
         
@@ -93,7 +93,7 @@ namespace RennoVex.Internal.Macros
         public MacroRollSD1Command() { }
         
         public MacroRollSD1Command(List<byte> data) {
-            m_speed       = (float)((double)data[1] / 255.0);
+            m_speed       = (float)(data[1] / 255.0);
             m_heading     = BitUtils.ToUInt16(data.ToArray(), 2, false);
         }
         
@@ -264,7 +264,7 @@ namespace RennoVex.Internal.Macros
 
         public MacroSetSPD1Command(List<byte> data)
         {
-            m_speed       = (float)((double)data[1] / 255.0);
+            m_speed       = (float)(data[1] / 255.0);
         }
 
         public MacroSetSPD1Command(float speed)
@@ -297,7 +297,7 @@ namespace RennoVex.Internal.Macros
 
         public MacroSetSPD2Command(List<byte> data)
         {
-            m_speed       = (float)((double)data[1] / 255.0);
+            m_speed       = (float)(data[1] / 255.0);
         }
 
         public MacroSetSPD2Command(float speed)

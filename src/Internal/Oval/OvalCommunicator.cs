@@ -83,7 +83,7 @@ namespace RennoVex.Internal.Oval
                 if (UseApiResponses)
                 {
                     _robot.SendCommand(elem.Batch.GetNextDeviceMessage(),
-                        (IRobot robot, DeviceResponse Response) =>
+                        (IRobot robot, DeviceResponse response) =>
                         {
                             HandleCommandSent();
                         });

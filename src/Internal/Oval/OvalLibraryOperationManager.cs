@@ -24,7 +24,7 @@ namespace RennoVex.Internal.Oval
         const int OvalLibraryOperationAsyncLength =
             OvalLibraryOperationPrefixLength + OvalLibraryOperationKeyLength;   // stashid, operation, key
  
-        readonly DeviceCommandId _getOvalGetStashHashDci = new DeviceCommandId(0x02, 0x84);
+        readonly DeviceCommandId _getOvalGetStashHashDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetOvalStashHash);
         readonly float[] _ovalLibraryOperationCompleteKey = new float[] { 65f, 107f, 107f, 116f, 97f };
 
         //---------------------------------------------------------------------
@@ -100,7 +100,7 @@ namespace RennoVex.Internal.Oval
 
             string appendText = string.Format(
                 OvalLibraryOperationFormat, OvalLoadOperation,
-                stashId, 1,
+                stashId, (int)OvalLibraryOperation.Load,
                 _ovalLibraryOperationCompleteKey[0], _ovalLibraryOperationCompleteKey[1],
                 _ovalLibraryOperationCompleteKey[2], _ovalLibraryOperationCompleteKey[3],
                 _ovalLibraryOperationCompleteKey[4]);
@@ -115,7 +115,7 @@ namespace RennoVex.Internal.Oval
 
             string appendText = string.Format(
                 OvalLibraryOperationFormat, OvalSaveOperation,
-                stashId, 0,
+                stashId, (int)OvalLibraryOperation.Save,
                 _ovalLibraryOperationCompleteKey[0], _ovalLibraryOperationCompleteKey[1],
                 _ovalLibraryOperationCompleteKey[2], _ovalLibraryOperationCompleteKey[3],
                 _ovalLibraryOperationCompleteKey[4]);
@@ -187,13 +187,12 @@ namespace RennoVex.Internal.Oval
 
             if (ovalMessage != null)
             {
-                var someOvalMessage = ovalMessage;
-                if (IsLibraryOperationCompleteNotification(someOvalMessage.Values))
+                if (IsLibraryOperationCompleteNotification(ovalMessage.Values))
                 {
                     _robot.ReceivedAsyncMessage -= HandleReceivedAsyncMessage;
 
-                    int stashId = (int)someOvalMessage.Values[0];
-                    var op = (OvalLibraryOperation)(int)someOvalMessage.Values[1];
+                    int stashId = (int)ovalMessage.Values[0];
+                    var op = (OvalLibraryOperation)(int)ovalMessage.Values[1];
                     switch (op)
                     {
                     case OvalLibraryOperation.Save:
