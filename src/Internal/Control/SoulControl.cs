@@ -28,8 +28,8 @@ namespace RennoVex.Internal.Control
 
         private readonly static byte[] EnableAsyncSsb = new byte[] { 0x01 };
         private readonly static byte[] ResetMacroVersionPersistence = null;
-        private readonly static DeviceCommandId EnableAsyncSsbDci = new DeviceCommandId(0x02, 0x4F);
-        private readonly static DeviceCommandId ResetMacroVersionPersistenceDci = new DeviceCommandId(0x02, 0x54);
+        private readonly static DeviceCommandId EnableAsyncSsbDci = new DeviceCommandId(DeviceId.Sytavan, 0x4F);
+        private readonly static DeviceCommandId ResetMacroVersionPersistenceDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.InitMacroExecutive);
         private readonly static TimeSpan SaveSoulToWebTime = TimeSpan.FromMinutes(5.0);
 
         #region callbacks
@@ -342,7 +342,7 @@ namespace RennoVex.Internal.Control
         /// </summary>
         public ushort BoostRechargeTime
         {
-            get { return (ushort)Soul.Modifiers.Boost.RegrowthRate; }
+            get { return Soul.Modifiers.Boost.RegrowthRate; }
             set
             {
                 Soul.Modifiers.Boost.RegrowthRate = value;

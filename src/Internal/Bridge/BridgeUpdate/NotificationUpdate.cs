@@ -4,13 +4,13 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate
 {
     class NotificationUpdate : IBridgeUpdate
     {
-        private readonly string _deviceId;
+        private readonly string _robotId;
         private readonly int _modelNumber;
         private readonly NativeNotification _notification;
 
-        public NotificationUpdate(string deviceId, int modelNumber, NativeNotification notification)
+        public NotificationUpdate(string robotId, int modelNumber, NativeNotification notification)
         {
-            _deviceId = deviceId;
+            _robotId = robotId;
             _modelNumber = modelNumber;
             _notification = notification;
         }
@@ -19,7 +19,7 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate
 
         public void Perform()
         {
-            ((RobotBase)RobotProvider.Instance.GetRobot(_deviceId, _modelNumber)).ReceiveNativeNotification(_notification);
+            ((RobotBase)RobotProvider.Instance.GetRobot(_robotId, _modelNumber)).ReceiveNativeNotification(_notification);
         }
 
         #endregion

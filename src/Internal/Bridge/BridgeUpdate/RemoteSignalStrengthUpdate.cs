@@ -5,12 +5,12 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate
     class RemoteSignalStrengthUpdate : IBridgeUpdate
     {
 
-        private readonly string _deviceId;
+        private readonly string _robotId;
         private readonly int _signalStrength;
 
-        public RemoteSignalStrengthUpdate(string deviceId, int signalStrength)
+        public RemoteSignalStrengthUpdate(string robotId, int signalStrength)
         {
-            _deviceId = deviceId;
+            _robotId = robotId;
             _signalStrength = signalStrength;
         }
 
@@ -18,7 +18,7 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate
 
         public void Perform()
         {
-            ((RobotLE)RobotProvider.Instance.GetRobot(_deviceId)).ReceiveRemoteSignalStrengthUpdate(_signalStrength);
+            ((RobotLE)RobotProvider.Instance.GetRobot(_robotId)).ReceiveRemoteSignalStrengthUpdate(_signalStrength);
         }
 
         #endregion

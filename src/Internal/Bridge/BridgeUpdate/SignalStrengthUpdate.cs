@@ -5,13 +5,13 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate
     class SignalStrengthUpdate : IBridgeUpdate
     {
 
-        private readonly string _deviceId;
+        private readonly string _robotId;
         private readonly int _modelNumber;
         private readonly int _signalStrength;
 
-        public SignalStrengthUpdate(string deviceId, int modelNumber, int signalStrength)
+        public SignalStrengthUpdate(string robotId, int modelNumber, int signalStrength)
         {
-            _deviceId = deviceId;
+            _robotId = robotId;
             _modelNumber = modelNumber;
             _signalStrength = signalStrength;
         }
@@ -20,7 +20,7 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate
 
         public void Perform()
         {
-            ((RobotLE)RobotProvider.Instance.GetRobot(_deviceId, _modelNumber)).ReceiveSignalStrengthUpdate(_signalStrength);
+            ((RobotLE)RobotProvider.Instance.GetRobot(_robotId, _modelNumber)).ReceiveSignalStrengthUpdate(_signalStrength);
         }
 
         #endregion

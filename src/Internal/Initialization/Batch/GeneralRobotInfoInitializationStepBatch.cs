@@ -6,12 +6,12 @@ namespace RennoVex.Internal.Initialization.Batch
 {
 	class GeneralRobotInfoInitializationStepBatch : IInitializationStepBatch
 	{
-		private readonly DeviceCommandId _getBluetoothInfoDci = new DeviceCommandId(0, 17);
-		private readonly DeviceCommandId _getSkuDci = new DeviceCommandId(2, 58);
-		private readonly DeviceCommandId _readAutoReconnectDci = new DeviceCommandId(0, 19);
-		private readonly DeviceCommandId _readPersisitentOptionFlagsDci = new DeviceCommandId(2, 54);
-		private readonly DeviceCommandId _readTemporaryOptionFlagsDci = new DeviceCommandId(2, 56);
-		private readonly DeviceCommandId _getChassisIdDci = new DeviceCommandId(2, 7);
+		private readonly DeviceCommandId _getBluetoothInfoDci = new DeviceCommandId(DeviceId.Core, CoreCommandId.GetBluetoothInfo);
+		private readonly DeviceCommandId _getSkuDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetSku);
+		private readonly DeviceCommandId _readAutoReconnectDci = new DeviceCommandId(DeviceId.Core, CoreCommandId.GetAutoReconnect);
+		private readonly DeviceCommandId _readPersisitentOptionFlagsDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetPersistentOptionFlags);
+		private readonly DeviceCommandId _readTemporaryOptionFlagsDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetTemporaryOptionFlags);
+		private readonly DeviceCommandId _getChassisIdDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetChassisId);
 		
 		public IList<AbstractInitializationStep> Steps { get; private set; }
 		
@@ -35,12 +35,12 @@ namespace RennoVex.Internal.Initialization.Batch
 
 		private void GetSkuStepCompleted(IRobot robot, DeviceResponse response)
 		{
-			((RobotBase) robot).ConfigurationControl.Sku = ((GetSkuResponse) response).SkuString;
+			robot.ConfigurationControl.Sku = ((GetSkuResponse) response).SkuString;
 		}
 
 		private void GetChassisIdStepCompleted(IRobot robot, DeviceResponse response)
 		{
-			((RobotBase) robot).ConfigurationControl.ChassisId = ((GetChassisIdResponse) response).ChassisId;
+			robot.ConfigurationControl.ChassisId = ((GetChassisIdResponse) response).ChassisId;
 		}
 	}
 }

@@ -26,7 +26,7 @@ namespace RennoVex.Internal.Initialization.Step
 		{
 			//get the versioning information, in order to determine if this robot has a firmware version that supports soul features
 			//assuming all robots supporting soul have the same ID for getVersioning Request
-			_robot.SendCommand(new ByteCommand(0x00, 0x02, null), HandleVersioningResponse);
+			_robot.SendCommand(new ByteCommand(DeviceId.Core, CoreCommandId.Versioning, null), HandleVersioningResponse);
 		}
 
 		private void HandleVersioningResponse(IRobot robot, DeviceResponse reponse)

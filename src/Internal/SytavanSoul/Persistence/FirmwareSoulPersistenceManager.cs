@@ -25,21 +25,21 @@ namespace RennoVex.Internal.SytavanSoul.Persistence
 
 		#region DCIs
 		
-		private static readonly DeviceCommandId SeedDci = new DeviceCommandId(0x02, 0x4E);
-		private static readonly DeviceCommandId ReadSoulBlockDci = new DeviceCommandId(0x02, 0x46);
-		private static readonly DeviceCommandId WriteSoulBlockDci = new DeviceCommandId(0x02, 0x47);
-		private static readonly DeviceCommandId SetSoulModifiersDci = new DeviceCommandId(0x02, 0x41);
-		private static readonly DeviceCommandId ResetSoulDci = new DeviceCommandId(0x02, 0x73);
-		private static readonly DeviceCommandId BuyConsumableDci = new DeviceCommandId(0x02, 0x49);
-		private static readonly DeviceCommandId WriteSuperSecretFlagsBanksDci = new DeviceCommandId(0x02, 0x72);
-		private static readonly DeviceCommandId UseConsumableDci = new DeviceCommandId(0x02, 0x4A);
-		private static readonly DeviceCommandId AddCoresDci = new DeviceCommandId(0x02, 0x4B);
-		private static readonly DeviceCommandId SpendCoresDci = new DeviceCommandId(0x02, 0x71);
-		private static readonly DeviceCommandId BoostDci = new DeviceCommandId(0x02, 0x31);
-		private static readonly DeviceCommandId RefillBankDci = new DeviceCommandId(0x02, 0x48);
-		private static readonly DeviceCommandId FreeRefillBankDci = new DeviceCommandId(0x02, 0x70);
-		private static readonly DeviceCommandId AddExpDci = new DeviceCommandId(0x02, 0x4C);
-		private static readonly DeviceCommandId UpgradeAttributeDci = new DeviceCommandId(0x02, 0x4D);
+		private static readonly DeviceCommandId SeedDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetSeed);
+		private static readonly DeviceCommandId ReadSoulBlockDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.GetSsb);
+		private static readonly DeviceCommandId WriteSoulBlockDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.SetSsb);
+		private static readonly DeviceCommandId SetSoulModifiersDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.SetSsbModifiers);
+		private static readonly DeviceCommandId ResetSoulDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.ResetSoulBlock);
+		private static readonly DeviceCommandId BuyConsumableDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.BuyConsumable);
+		private static readonly DeviceCommandId WriteSuperSecretFlagsBanksDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.SetSsbUnlockFlagsBlock);
+		private static readonly DeviceCommandId UseConsumableDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.UseConsumable);
+		private static readonly DeviceCommandId AddCoresDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.AddCores);
+		private static readonly DeviceCommandId SpendCoresDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.RemoveCores);
+		private static readonly DeviceCommandId BoostDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.Boost);
+		private static readonly DeviceCommandId RefillBankDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.RefillBank);
+		private static readonly DeviceCommandId FreeRefillBankDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.FreeRefillBank);
+		private static readonly DeviceCommandId AddExpDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.AddXp);
+		private static readonly DeviceCommandId UpgradeAttributeDci = new DeviceCommandId(DeviceId.Sytavan, SytavanCommandId.LevelUpAttribute);
 
 		#endregion
 
@@ -90,7 +90,7 @@ namespace RennoVex.Internal.SytavanSoul.Persistence
 		protected override void DisposeInternal(bool disposing)
 		{
 			_robot.ReceivedAsyncMessage -= Robot_ReceivedAsyncMessage;
-			_robot.ReceivedAsyncMessage -= Robot_ReceivedResponse_SoulReadNotification;
+			_robot.ReceivedAsyncMessage -= Robot_ReceivedAsyncMessage_SoulReadNotification;
 		}
 
 		#endregion
@@ -118,21 +118,21 @@ namespace RennoVex.Internal.SytavanSoul.Persistence
 		public override void ReadSoulFromPersistence ()
 		{
 			//register this guy for receiving the read soul notification
-			_robot.ReceivedAsyncMessage += Robot_ReceivedResponse_SoulReadNotification;
+			_robot.ReceivedAsyncMessage += Robot_ReceivedAsyncMessage_SoulReadNotification;
 
 			//send the command requesting it
 			_robot.SendCommand(new ByteCommand(ReadSoulBlockDci));
 		}
-		private void Robot_ReceivedResponse_SoulReadNotification(IRobot robot, AsyncMessage response)
+		private void Robot_ReceivedAsyncMessage_SoulReadNotification(IRobot robot, AsyncMessage message)
 		{
-			SoulReadMessage readNotification = response as SoulReadMessage;
+			SoulReadMessage readNotification = message as SoulReadMessage;
 			if (readNotification == null)
 			{
 				return;
 			}
 
 			//stop listening for responses
-			_robot.ReceivedAsyncMessage -= Robot_ReceivedResponse_SoulReadNotification;
+			_robot.ReceivedAsyncMessage -= Robot_ReceivedAsyncMessage_SoulReadNotification;
 
 			//notify the soul that it was read from persistence
 			NotifySoulReadFromPersistence(readNotification.RawSoul);

@@ -2,12 +2,12 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate.FirmwareBridge
 {
     class ErrorUpdate : IBridgeUpdate
     {
-        private readonly string _deviceId;
+        private readonly string _robotId;
         private readonly FirmwareUpdate.FirmwareError _error;
 
-        public ErrorUpdate(string deviceId, FirmwareUpdate.FirmwareError error)
+        public ErrorUpdate(string robotId, FirmwareUpdate.FirmwareError error)
         {
-            _deviceId = deviceId;
+            _robotId = robotId;
             _error = error;
         }
 
@@ -15,7 +15,7 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate.FirmwareBridge
 
         public void Perform()
         {
-            RobotProvider.Instance.GetRobot(_deviceId).FirmwareControl.ReceiveFirmwareError(_error);
+            RobotProvider.Instance.GetRobot(_robotId).FirmwareControl.ReceiveFirmwareError(_error);
 
         }
 

@@ -2,12 +2,12 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate.FirmwareBridge
 {
     class ProgressUpdate : IBridgeUpdate
     {
-        private readonly string _deviceId;
+        private readonly string _robotId;
         private readonly float _progress;
 
-        public ProgressUpdate(string deviceId, float progress)
+        public ProgressUpdate(string robotId, float progress)
         {
-            _deviceId = deviceId;
+            _robotId = robotId;
             _progress = progress;
         }
 
@@ -15,7 +15,7 @@ namespace RennoVex.Internal.Bridge.BridgeUpdate.FirmwareBridge
 
         public void Perform()
         {
-            RobotProvider.Instance.GetRobot(_deviceId).FirmwareControl.ReceiveFirmwareProgressUpdate(_progress);
+            RobotProvider.Instance.GetRobot(_robotId).FirmwareControl.ReceiveFirmwareProgressUpdate(_progress);
         }
 
         #endregion
