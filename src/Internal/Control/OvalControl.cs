@@ -368,8 +368,7 @@ namespace RennoVex.Internal.Control
             if (_nativeCompiler != IntPtr.Zero)
             {
                 DestroyCompilerMethodInfo.Invoke(null, new object[] { _nativeCompiler });
-                GCDictionary.Remove(_compilerCallbackObject);
-                System.Runtime.InteropServices.GCHandle.FromIntPtr(_compilerCallbackObject).Free();
+                FreeCompilerCallbackHandle();
             }
             _nativeCompiler = IntPtr.Zero;
             _compileHandler = null;
@@ -809,8 +808,7 @@ namespace RennoVex.Internal.Control
                 _nativeCompiler = IntPtr.Zero;
 
                 // Free the handle the destroyed compiler called back with
-                GCDictionary.Remove(_compilerCallbackObject);
-                System.Runtime.InteropServices.GCHandle.FromIntPtr(_compilerCallbackObject).Free();
+                FreeCompilerCallbackHandle();
             }
 
             // Create the new compiler
@@ -832,6 +830,15 @@ namespace RennoVex.Internal.Control
             RegisterCompileResultCallbackMethodInfo.Invoke(null, new object[] { _nativeCompiler, d, ptr });
 
             DLog.Verbose("Register invoked successfully");
+        }
+
+        /// <summary>
+        /// Frees the GC handle to this instance that a destroyed compiler called back with.
+        /// </summary>
+        private void FreeCompilerCallbackHandle()
+        {
+            GCDictionary.Remove(_compilerCallbackObject);
+            System.Runtime.InteropServices.GCHandle.FromIntPtr(_compilerCallbackObject).Free();
         }
         #endregion
 
